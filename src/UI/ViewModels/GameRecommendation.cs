@@ -1,5 +1,4 @@
 using ControllerMapper.Localization;
-using ControllerMapper.Services;
 
 namespace ControllerMapper.UI.ViewModels;
 

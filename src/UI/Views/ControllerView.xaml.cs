@@ -1,6 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using ControllerMapper.Localization;
 using ControllerMapper.UI.ViewModels;
 
 namespace ControllerMapper.UI.Views;
