@@ -1,5 +1,6 @@
 using System.Windows;
 
+using ControllerMapper.Services;
 using ControllerMapper.Services.Logging;
 
 namespace ControllerMapper;
@@ -10,17 +11,22 @@ namespace ControllerMapper;
 public partial class App
 {
     private FileAppLogger? _logger;
+    private HidHideService? _hidHide;
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         _logger = new FileAppLogger();
         _logger.Information("Nebula Controller Mapper is starting.");
+        _hidHide = new HidHideService();
+        _hidHide.Reconcile();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         _logger?.Information("Nebula Controller Mapper is exiting.");
+        // The chosen pads must not stay hidden once the app is gone.
+        _hidHide?.Dispose();
         base.OnExit(e);
     }
 }

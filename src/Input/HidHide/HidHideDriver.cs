@@ -10,12 +10,12 @@ namespace ControllerMapper.Input.HidHide;
 public sealed class HidHideDriver : IHidHideControl
 {
     private const string ControlDevice = @"\\.\HidHide";
-    private const uint GetWhitelistCode = 2147573760; // 0x8001E000
-    private const uint SetWhitelistCode = 2147573764; // 0x8001E004
-    private const uint GetBlacklistCode = 2147573768; // 0x8001E008
-    private const uint SetBlacklistCode = 2147573772; // 0x8001E00C
-    private const uint GetActiveCode = 2147573776;    // 0x8001E010
-    private const uint SetActiveCode = 2147573780;    // 0x8001E014
+    private const uint GetWhitelistCode = 2147573760; // 0x80016000
+    private const uint SetWhitelistCode = 2147573764; // 0x80016004
+    private const uint GetBlacklistCode = 2147573768; // 0x80016008
+    private const uint SetBlacklistCode = 2147573772; // 0x8001600C
+    private const uint GetActiveCode = 2147573776;    // 0x80016010
+    private const uint SetActiveCode = 2147573780;    // 0x80016014
 
     /// <summary>
     /// Opens a fresh handle on every read and reports only whether opening works. Error 5 maps to
