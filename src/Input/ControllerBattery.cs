@@ -3,7 +3,7 @@ namespace ControllerMapper.Input;
 public readonly record struct ControllerBattery(
     ControllerPowerState State,
     ControllerBatteryLevel Level,
-    int? Percent)
+    int? Percent = null)
 {
     /// <summary>
     /// Bounds are inclusive: 10 gives Empty, 11 Low, 70 Medium, 71 High. Negative values give Empty

@@ -1,0 +1,7 @@
+namespace ControllerMapper.Input;
+
+public enum ControllerConnectionState
+{
+    Disconnected,
+    Connected,
+}

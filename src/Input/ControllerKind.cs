@@ -1,0 +1,11 @@
+namespace ControllerMapper.Input;
+
+/// <summary>
+/// Which reader a pad comes from.
+/// </summary>
+public enum ControllerKind
+{
+    Unknown,
+    XInput,
+    SdlGamepad,
+}
