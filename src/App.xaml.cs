@@ -1,5 +1,6 @@
 using System.Windows;
 
+using ControllerMapper.Input;
 using ControllerMapper.Services.Logging;
 
 namespace ControllerMapper;
@@ -10,16 +11,20 @@ namespace ControllerMapper;
 public partial class App
 {
     private FileAppLogger? _logger;
+    private CompositeControllerProvider? _controllerProvider;
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         _logger = new FileAppLogger();
         _logger.Information("Nebula Controller Mapper is starting.");
+        _controllerProvider = new CompositeControllerProvider(_logger);
+        _controllerProvider.Start();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         base.OnExit(e);
     }

@@ -10,8 +10,8 @@ public readonly record struct ControllerSnapshot(
     float RightTrigger,
     uint PacketNumber,
     ushort SourceButtonMask,
-    // Phase 3 DS4+ExtIMU: gyro-данные из SDL2 SDL_ControllerSensorEvent.
-    // Только DualShock 4 и DualSense в SDL2 (Xbox 360 / XInput-устройства
+    // Phase 3 DS4+ExtIMU: gyro-данные из SDL3 SDL_GetGamepadSensorData.
+    // Только DualShock 4 и DualSense в SDL3 (Xbox 360 / XInput-устройства
     // лишены gyro, поэтому HasGyro остаётся false и поля равны нулю).
     bool HasGyro = false,
     float GyroPitch = 0f,

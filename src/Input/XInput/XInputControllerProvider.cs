@@ -200,7 +200,7 @@ public sealed partial class XInputControllerProvider : IControllerProvider, IDis
                     return true;
                 case XInputNative.BatteryType.Alkaline:
                 case XInputNative.BatteryType.NiMH:
-                    battery = new ControllerBattery(ControllerPowerState.Battery, level);
+                    battery = new ControllerBattery(ControllerPowerState.OnBattery, level);
                     return true;
                 default:
                     battery = new ControllerBattery(ControllerPowerState.Unknown, ControllerBatteryLevel.Unknown);
@@ -312,13 +312,13 @@ public sealed partial class XInputControllerProvider : IControllerProvider, IDis
             | (flags.HasFlag(XInputNative.XInputButtons.DPadDown) ? ControllerButtons.DPadDown : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.DPadLeft) ? ControllerButtons.DPadLeft : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.DPadRight) ? ControllerButtons.DPadRight : ControllerButtons.None)
-            | (flags.HasFlag(XInputNative.XInputButtons.Start) ? ControllerButtons.Start : ControllerButtons.None)
-            | (flags.HasFlag(XInputNative.XInputButtons.Back) ? ControllerButtons.Back : ControllerButtons.None)
+            | (flags.HasFlag(XInputNative.XInputButtons.Start) ? ControllerButtons.Menu : ControllerButtons.None)
+            | (flags.HasFlag(XInputNative.XInputButtons.Back) ? ControllerButtons.View : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.Guide) ? ControllerButtons.Guide : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.LeftThumb) ? ControllerButtons.LeftStick : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.RightThumb) ? ControllerButtons.RightStick : ControllerButtons.None)
-            | (flags.HasFlag(XInputNative.XInputButtons.LeftShoulder) ? ControllerButtons.LeftShoulder : ControllerButtons.None)
-            | (flags.HasFlag(XInputNative.XInputButtons.RightShoulder) ? ControllerButtons.RightShoulder : ControllerButtons.None)
+            | (flags.HasFlag(XInputNative.XInputButtons.LeftShoulder) ? ControllerButtons.LeftBumper : ControllerButtons.None)
+            | (flags.HasFlag(XInputNative.XInputButtons.RightShoulder) ? ControllerButtons.RightBumper : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.A) ? ControllerButtons.A : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.B) ? ControllerButtons.B : ControllerButtons.None)
             | (flags.HasFlag(XInputNative.XInputButtons.X) ? ControllerButtons.X : ControllerButtons.None)
