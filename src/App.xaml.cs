@@ -1,5 +1,6 @@
 using System.Windows;
 
+using ControllerMapper.Input;
 using ControllerMapper.Services;
 using ControllerMapper.Services.Logging;
 
@@ -11,6 +12,7 @@ namespace ControllerMapper;
 public partial class App
 {
     private FileAppLogger? _logger;
+    private CompositeControllerProvider? _controllerProvider;
     private HidHideService? _hidHide;
 
     protected override void OnStartup(StartupEventArgs e)
@@ -18,12 +20,15 @@ public partial class App
         base.OnStartup(e);
         _logger = new FileAppLogger();
         _logger.Information("Nebula Controller Mapper is starting.");
+        _controllerProvider = new CompositeControllerProvider(_logger);
+        _controllerProvider.Start();
         _hidHide = new HidHideService();
         _hidHide.Reconcile();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         // The chosen pads must not stay hidden once the app is gone.
         _hidHide?.Dispose();
