@@ -18,12 +18,12 @@ public sealed record ButtonGestureMapping(
     int OutputDurationMilliseconds = 60)
 {
     /// <summary>
-    /// True if any one gesture has an output kind other than None.
+    /// True if any one gesture has an output kind other than Disabled.
     /// </summary>
     public bool HasAnyAction =>
-        TapOutput.Kind != MappingOutputKind.None ||
-        HoldOutput.Kind != MappingOutputKind.None ||
-        DoubleTapOutput.Kind != MappingOutputKind.None;
+        TapOutput.Kind != MappingOutputKind.Disabled ||
+        HoldOutput.Kind != MappingOutputKind.Disabled ||
+        DoubleTapOutput.Kind != MappingOutputKind.Disabled;
 
     /// <summary>
     /// Arguments go to the localized format in this order: input, tap, hold, double-tap.

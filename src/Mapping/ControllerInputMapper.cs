@@ -1911,7 +1911,7 @@ namespace ControllerMapper.Mapping
 
                 // Hold layers are removed and re-added so the most recently pressed one moves to
                 // the end of the list and takes priority.
-                if (layer.Mode == ShiftLayerMode.WhileHeld)
+                if (layer.Mode == ShiftLayerMode.Hold)
                 {
                     _heldLayerIds.Remove(layer.Id);
                     if (isHeld)
@@ -2835,7 +2835,7 @@ namespace ControllerMapper.Mapping
                     id,
                     name.Length > 40 ? name[..40] : name,
                     layer.ShiftButton,
-                    Enum.IsDefined(layer.Mode) ? layer.Mode : ShiftLayerMode.WhileHeld,
+                    Enum.IsDefined(layer.Mode) ? layer.Mode : ShiftLayerMode.Hold,
                     buttons));
             }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ControllerMapper.Input;
 using ControllerMapper.VirtualController;
 using System.Linq;
 using ControllerMapper.Localization;
@@ -163,7 +162,7 @@ public static class MappingDiagnosticsAnalyzer
         foreach (var mapping in activeMappings.Where(mapping => reservedInputs.Contains(mapping.Input)))
         {
             diagnostics.Add(new MappingDiagnostic(
-                MappingDiagnosticSeverity.Warning,
+                MappingDiagnosticSeverity.Danger,
                 Localizer.T("Diag.Reserved.Title"),
                 Localizer.F("Diag.Reserved.Message",
                     ControllerInputCatalog.DisplayName(mapping.Input), mapping.Output.DisplayName),

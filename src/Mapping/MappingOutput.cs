@@ -19,7 +19,7 @@ namespace ControllerMapper.Mapping;
 /// <param name="MacroId">The macro a <see cref="MappingOutputKind.Macro"/> output runs.</param>
 /// <param name="Axis">The stick a <see cref="MappingOutputKind.ControllerAxis"/> output deflects.</param>
 /// <param name="MenuId">The menu a <see cref="MappingOutputKind.RadialMenu"/> output opens.</param>
-public readonly record struct MappingOutput(MappingOutputKind Kind, Key Key,
+public readonly record struct MappingOutput(MappingOutputKind Kind, Key Key = Key.None,
     ControllerButtons PadButton = ControllerButtons.None, ModifierKeys Modifiers = ModifierKeys.None,
     OutputBehavior Behavior = OutputBehavior.Press, int Rate = 0,
     Guid MacroId = default, PadAxis Axis = PadAxis.None, Guid MenuId = default)

@@ -3,7 +3,7 @@ namespace ControllerMapper.Mapping;
 /// <summary>
 /// Side-level controller-stick to mouse mapping. Target.Off disables the behaviour.
 /// </summary>
-public readonly record struct MouseStickMapping(
+public record struct MouseStickMapping(
     MouseStickTarget Target, // Off = disabled
     float FullSpeed,         // edge pixels/real second, default 1200 px/s, clamped to 100..10000
     float AntiDeadzone,      // fraction of full magnitude reachable by a tiny stick deflection; 0..0.5, default 0.15

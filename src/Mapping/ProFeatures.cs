@@ -24,7 +24,7 @@ public static class ProFeatures
         // kind does not count as turbo use.
         Add(ProFeature.TurboToggle, outputs.Any(output =>
             MappingOutputKinds.SupportsBehavior(output.Kind)
-            && output.Behavior != ControllerMapper.Input.OutputBehavior.None));
+            && output.Behavior != ControllerMapper.Input.OutputBehavior.Press));
         // Combos reaching the desktop need this feature too, even with no plain keyboard/mouse
         // mappings configured.
         Add(ProFeature.KeyboardMouseInput,

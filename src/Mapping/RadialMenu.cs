@@ -1,7 +1,5 @@
 namespace ControllerMapper.Mapping;
 
-using ControllerMapper.Input;
-
 /// <summary>
 /// One slice of a radial menu: a display label and the output it sends.
 /// </summary>

@@ -521,10 +521,10 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // A new item starts disabled with no output, so adding an input does not change behaviour
-        // until it is configured.
+        // A new item starts with no output and keeps the original input, so adding an input does
+        // not change behaviour until it is configured.
         var item = new KeyboardMouseItemViewModel(
-            new KeyboardMouseMapping(Guid.NewGuid(), input.Canonical, MappingOutput.Disabled, enabled: false),
+            new KeyboardMouseMapping(Guid.NewGuid(), input.Canonical, MappingOutput.Disabled, KeepOriginal: true),
             OnKeyboardMouseItemChanged);
 
         // One accordion at a time: only the newly added card opens.
@@ -586,7 +586,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     {
         // Left click is refused so the user's primary mouse button can never be remapped.
         if (input.Kind == ControllerMapper.Input.Desktop.DesktopInputKind.MouseButton
-            && input.Button == ControllerMapper.Input.Desktop.DesktopMouseButton.Left)
+            && input.Button == ControllerMapper.Mouse.MouseButton.Left)
         {
             KeyboardMouseStatus = Localizer.T("Km.Status.LeftClick");
             return false;

@@ -556,7 +556,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     }
 
     public bool NewStepNeedsKey => _newStepKind is MacroStepKind.KeyDown or MacroStepKind.KeyUp
-        or MacroStepKind.KeyPress;
+        or MacroStepKind.KeyTap;
 
     public bool NewStepNeedsMouse => _newStepKind is MacroStepKind.MouseClick
         or MacroStepKind.MouseDown or MacroStepKind.MouseUp;

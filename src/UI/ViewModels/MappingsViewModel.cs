@@ -269,7 +269,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private string _layerStatusMessage = "";
     private readonly List<Macro> _macroList;
     private Macro? _selectedMacro;
-    private MacroStepKind _newStepKind = MacroStepKind.Keyboard;
+    private MacroStepKind _newStepKind = MacroStepKind.KeyTap;
     private Key _newStepKey = Key.A;
     private ControllerMapper.Mouse.MouseButton _newStepMouse =
         ControllerMapper.Mouse.MouseButton.Left;
@@ -611,9 +611,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                 _buttonGestureInput = gesture.Input;
                 // Each gesture slot counts as enabled when its output kind is not None, so a
                 // disabled slot still loads a key for the editor.
-                _gestureTapEnabled = gesture.TapOutput.Kind != MappingOutputKind.None;
-                _gestureHoldEnabled = gesture.HoldOutput.Kind != MappingOutputKind.None;
-                _gestureDoubleTapEnabled = gesture.DoubleTapOutput.Kind != MappingOutputKind.None;
+                _gestureTapEnabled = gesture.TapOutput.Kind != MappingOutputKind.Disabled;
+                _gestureHoldEnabled = gesture.HoldOutput.Kind != MappingOutputKind.Disabled;
+                _gestureDoubleTapEnabled = gesture.DoubleTapOutput.Kind != MappingOutputKind.Disabled;
                 _gestureTapKey = KeyForKeyboardOutput(gesture.TapOutput);
                 _gestureHoldKey = KeyForKeyboardOutput(gesture.HoldOutput);
                 _gestureDoubleTapKey = KeyForKeyboardOutput(gesture.DoubleTapOutput);
@@ -691,7 +691,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
         // The key that comes from the protected-key callback is refused, so a combo can never
         // claim it. The check only runs for key input and only when a callback is set.
-        if (input.Kind == InputKind.Key && _protectedKey?.Invoke() is { } protectedKey && protectedKey == input.Key)
+        if (input.Kind == DesktopInputKind.Key && _protectedKey?.Invoke() is { } protectedKey && protectedKey == input.Key)
         {
             AdvancedStatusMessage =
                 Localization.Localizer.F("Km.Status.Hotkey", input.DisplayName);

@@ -312,9 +312,9 @@ public partial class MappingsView : System.Windows.Controls.UserControl
         }
 
         var triggers = TriggerSide.None;
-        if (viewModel.LeftTriggerOutputKind != MappingOutputKind.None)
+        if (viewModel.LeftTriggerOutputKind != MappingOutputKind.Disabled)
             triggers |= TriggerSide.Left;
-        if (viewModel.RightTriggerOutputKind != MappingOutputKind.None)
+        if (viewModel.RightTriggerOutputKind != MappingOutputKind.Disabled)
             triggers |= TriggerSide.Right;
 
         // Triggers use their own mask, because their outputs live on the view model rather than in
