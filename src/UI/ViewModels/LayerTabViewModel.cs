@@ -20,7 +20,7 @@ public sealed class LayerTabViewModel : ObservableObject
 
     public string Subtitle => Layer == null
         ? Localizer.T("Layer.Base.Subtitle")
-        : Localizer.F(Layer.Mode == LayerActivationMode.Hold ? "Layer.HoldSubtitle" : "Layer.ToggleSubtitle", ControllerInputCatalog.DisplayName(Layer.ShiftButton));
+        : Localizer.F(Layer.Mode == ShiftLayerMode.Hold ? "Layer.HoldSubtitle" : "Layer.ToggleSubtitle", ControllerInputCatalog.DisplayName(Layer.ShiftButton));
 
     public bool IsLive
     {

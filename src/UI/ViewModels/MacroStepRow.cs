@@ -1,11 +1,5 @@
-using System;
-using ControllerMapper.Core.Logging;
 using ControllerMapper.Core.Mvvm;
-using ControllerMapper.Engine;
-using ControllerMapper.Input.Desktop;
-using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
-using Keyboard = ControllerMapper.Input.Desktop.DesktopKeyboardKey;
 
 namespace ControllerMapper.UI.ViewModels;
 

@@ -1,17 +1,8 @@
-using Microsoft.Win32;
-using ControllerMapper.Backup;
 using ControllerMapper.Core.Mvvm;
 using ControllerMapper.Input;
 using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
-using ControllerMapper.Safety;
-using ControllerMapper.Triggers;
-using System;
-using System.IO;
-using System.Linq;
 using Wpf = System.Windows.Input;
-using Midi = ControllerMapper.Midi;
-using UiBrushes = ControllerMapper.UI.Colors.UiBrushes;
 
 using System.Windows;
 
@@ -254,7 +245,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
     public string LeftStickRightKeyDisplay => DisplayKey(_leftStickKeyboardMapping.RightKey);
 
-    public LeftStickPreset SelectedLeftStickPreset
+    public LeftStickPreset? SelectedLeftStickPreset
     {
         get => _selectedLeftStickPreset;
         set
@@ -350,7 +341,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         }
     }
 
-    public RightStickPreset SelectedRightStickPreset
+    public RightStickPreset? SelectedRightStickPreset
     {
         get => _selectedRightStickPreset;
         set
@@ -605,6 +596,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         _mapper.EnabledChanged -= OnEnabledChanged;
         _mapper.MappingsChanged -= OnMappingsChanged;
         _mapper.ActiveLayerChanged -= OnActiveLayerChanged;
+        _mouseStickTimer?.Stop();
     }
 
     private void OnEnabledChanged(object? sender, EventArgs e)
@@ -632,7 +624,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         _advancedStatusMessage = Localizer.T("Vm.Adv.Idle");
         _recommendationStatusMessage = Localizer.T("Vm.Rec.Idle");
         _profileStarterStatusMessage = Localizer.T("Vm.Starter.Idle");
-        RefreshProfileStarterLibrary(notifySelection: false, keepStatusMessage: false);
+        RefreshProfileStarterLibrary();
         if (selectedStarterName is not null && VisibleProfileStarterPresets.Contains(selectedStarterName))
             SelectedProfileStarter = selectedStarterName;
         LoadSelectedProfileStarterIntoEditor();

@@ -1,12 +1,6 @@
 using ControllerMapper.Core.Mvvm;
 using ControllerMapper.Input;
-using ControllerMapper.Input.Desktop;
 using ControllerMapper.Mapping;
-using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows.Input;
 
 namespace ControllerMapper.UI.ViewModels;
@@ -98,9 +92,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         new(
             Name: "FPS keyboard",
             Description: "Familiar shortcuts for movement, aiming and quick actions.",
-            ControlScheme: "WASD Classic",
-            ResponseCurve: "FPS",
-            Buttons: CreateButtonMappings(
+            LeftStickPresetName: "WASD Classic",
+            RightStickPresetName: "FPS",
+            ButtonMappings: CreateButtonMappings(
                 (ControllerButtons.A, Keyboard(Key.Space)),
                 (ControllerButtons.B, Keyboard(Key.LeftCtrl)),
                 (ControllerButtons.X, Keyboard(Key.R)),
@@ -115,8 +109,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                 (ControllerButtons.DPadRight, Keyboard(Key.D4)),
                 (ControllerButtons.Menu, Keyboard(Key.Escape)),
                 (ControllerButtons.View, Keyboard(Key.Tab))),
-            LeftTrigger: new TriggerMapping(Mouse(MappingOutputKind.RightMouseButton), 0.2f),
-            RightTrigger: new TriggerMapping(Mouse(MappingOutputKind.LeftMouseButton), 0.2f))
+            LeftTriggerMapping: new TriggerMapping(Mouse(MappingOutputKind.RightMouseButton), 0.2f),
+            RightTriggerMapping: new TriggerMapping(Mouse(MappingOutputKind.LeftMouseButton), 0.2f))
         {
             // Category and the built-in key are set in the initializer, apart from the
             // constructor's fields.
@@ -129,9 +123,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         new(
             Name: "Action / TPS",
             Description: "A balance between movement, camera and contextual actions.",
-            ControlScheme: "WASD Classic",
-            ResponseCurve: "Balanced",
-            Buttons: CreateButtonMappings(
+            LeftStickPresetName: "WASD Classic",
+            RightStickPresetName: "Balanced",
+            ButtonMappings: CreateButtonMappings(
                 (ControllerButtons.A, Keyboard(Key.Space)),
                 (ControllerButtons.B, Keyboard(Key.LeftCtrl)),
                 (ControllerButtons.X, Keyboard(Key.E)),
@@ -146,8 +140,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                 (ControllerButtons.DPadRight, Keyboard(Key.D4)),
                 (ControllerButtons.Menu, Keyboard(Key.Escape)),
                 (ControllerButtons.View, Keyboard(Key.Tab))),
-            LeftTrigger: new TriggerMapping(Mouse(MappingOutputKind.RightMouseButton), 0.2f),
-            RightTrigger: new TriggerMapping(Mouse(MappingOutputKind.LeftMouseButton), 0.2f))
+            LeftTriggerMapping: new TriggerMapping(Mouse(MappingOutputKind.RightMouseButton), 0.2f),
+            RightTriggerMapping: new TriggerMapping(Mouse(MappingOutputKind.LeftMouseButton), 0.2f))
         {
             Category = "Action",
             BuiltInKey = "Action",
@@ -162,17 +156,17 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         new(
             Name: "Minimal test",
             Description: "Only the essential actions, to check the setup safely.",
-            ControlScheme: "WASD Classic",
-            ResponseCurve: "Balanced",
-            Buttons: CreateButtonMappings(
+            LeftStickPresetName: "WASD Classic",
+            RightStickPresetName: "Balanced",
+            ButtonMappings: CreateButtonMappings(
                 (ControllerButtons.A, Keyboard(Key.Space)),
                 (ControllerButtons.B, Keyboard(Key.Escape)),
                 (ControllerButtons.X, Keyboard(Key.Tab)),
                 (ControllerButtons.Y, Keyboard(Key.E)),
                 (ControllerButtons.Menu, Keyboard(Key.Escape)),
                 (ControllerButtons.View, Keyboard(Key.Tab))),
-            LeftTrigger: TriggerMapping.Default,
-            RightTrigger: TriggerMapping.Default)
+            LeftTriggerMapping: TriggerMapping.Default,
+            RightTriggerMapping: TriggerMapping.Default)
         {
             Category = "Test",
             BuiltInKey = "MinimalTest",

@@ -1,13 +1,8 @@
-using System.Windows;
 using System.Windows.Threading;
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Text.Json;
 using System.Windows.Input;
 using ControllerMapper.Input;
 using ControllerMapper.Core.Mvvm;
-using ControllerMapper.Input.Desktop;
-using ControllerMapper.Input.Virtual;
 using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
 
@@ -488,7 +483,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
     public ObservableCollection<KeyboardMouseItemViewModel> KeyboardMouseItems { get; }
 
-    public HidHideViewModel HidHide { get; set; } = null!;
+    public HidHideViewModel? HidHide { get; set; }
 
     public bool HasKeyboardMouseItems => KeyboardMouseItems.Count > 0;
 
@@ -524,7 +519,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         // A new item starts disabled with no output, so adding an input does not change behaviour
         // until it is configured.
         var item = new KeyboardMouseItemViewModel(
-            new KeyboardMouseMapping(Guid.NewGuid(), input.Canonical, MappingOutput.Disabled, enabled: false),
+            new KeyboardMouseMapping(Guid.NewGuid(), input.Canonical, MappingOutput.Disabled, KeepOriginal: true),
             OnKeyboardMouseItemChanged);
 
         // One accordion at a time: only the newly added card opens.
@@ -586,7 +581,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     {
         // Left click is refused so the user's primary mouse button can never be remapped.
         if (input.Kind == ControllerMapper.Input.Desktop.DesktopInputKind.MouseButton
-            && input.Button == ControllerMapper.Input.Desktop.DesktopMouseButton.Left)
+            && input.Button == ControllerMapper.Mouse.MouseButton.Left)
         {
             KeyboardMouseStatus = Localizer.T("Km.Status.LeftClick");
             return false;

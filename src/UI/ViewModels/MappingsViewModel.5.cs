@@ -3,8 +3,6 @@ using System.Windows.Input;
 using ControllerMapper.Core.Mvvm;
 using ControllerMapper.Input;
 using ControllerMapper.Mapping;
-using ControllerMapper.Mapping.Export;
-using ControllerMapper.Mouse;
 using MouseButton = ControllerMapper.Mouse.MouseButton;
 
 namespace ControllerMapper.UI.ViewModels;
@@ -104,7 +102,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
     public ObservableCollection<LayerTabViewModel> LayerTabs { get; }
 
-    public LayerTabViewModel SelectedLayerTab
+    public LayerTabViewModel? SelectedLayerTab
     {
         get => _selectedLayerTab;
         set
@@ -481,7 +479,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     /// <summary>Rows of the per-step editor - the macro's steps plus the duration derived from them.</summary>
     public ObservableCollection<MacroStepRow> SelectedMacroSteps { get; }
 
-    public Macro SelectedMacro
+    public Macro? SelectedMacro
     {
         get => _selectedMacro;
         set
@@ -556,7 +554,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     }
 
     public bool NewStepNeedsKey => _newStepKind is MacroStepKind.KeyDown or MacroStepKind.KeyUp
-        or MacroStepKind.KeyPress;
+        or MacroStepKind.KeyTap;
 
     public bool NewStepNeedsMouse => _newStepKind is MacroStepKind.MouseClick
         or MacroStepKind.MouseDown or MacroStepKind.MouseUp;

@@ -4,12 +4,7 @@ using System.Windows.Threading;
 using ControllerMapper.Input;
 using ControllerMapper.Mapping;
 using ControllerMapper.Core.Mvvm;
-using ControllerMapper.Core.Persistence;
 using ControllerMapper.Localization;
-using ControllerMapper.Mouse;
-using ControllerMapper.Output;
-using ControllerMapper.Profiles.Schema;
-using WpfApplication = System.Windows.Application;
 
 namespace ControllerMapper.UI.ViewModels;
 

@@ -1,10 +1,7 @@
-using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using ControllerMapper.Input;
 using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
-using ControllerMapper.UI.Services;
 using Microsoft.Win32;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
@@ -95,7 +92,7 @@ public sealed partial class MappingsViewModel
 
                     // Buttons the starter does not list become Disabled rather than keeping their
                     // old output. Applying buttons therefore replaces the whole button layout.
-                    MappingOutput output = starter.ButtonMappings.TryGetValue(button, out MappingOutput? assigned)
+                    MappingOutput output = starter.ButtonMappings.TryGetValue(button, out MappingOutput assigned)
                         ? assigned
                         : MappingOutput.Disabled;
                     _mapper.SetMapping(button, output);
@@ -173,7 +170,7 @@ public sealed partial class MappingsViewModel
             {
                 foreach (ControllerButtons button in ControllerInputCatalog.Buttons)
                 {
-                    MappingOutput output = snapshot.ButtonMappings.TryGetValue(button, out MappingOutput? saved)
+                    MappingOutput output = snapshot.ButtonMappings.TryGetValue(button, out MappingOutput saved)
                         ? saved
                         : MappingOutput.Disabled;
                     _mapper.SetMapping(button, output);
@@ -422,7 +419,7 @@ public sealed partial class MappingsViewModel
         // Disabled buttons are left out. Apply turns any unlisted button into Disabled, so the
         // result is the same.
         Dictionary<ControllerButtons, MappingOutput> buttonMappings = _mapper.GetMappings()
-            .Where(mapping => mapping.Output.Kind is not MappingKind.Disabled)
+            .Where(mapping => mapping.Output.Kind is not MappingOutputKind.Disabled)
             .ToDictionary(mapping => mapping.Input, mapping => mapping.Output);
 
         ProfileStarterPreset captured = selected with
@@ -543,7 +540,7 @@ public sealed partial class MappingsViewModel
             for (int index = 0; index < ProfileStarterPresets.Count; index++)
             {
                 ProfileStarterPreset recipe = ProfileStarterPresets[index];
-                if (!state.TryGetValue(recipe.Name, out ProfileStarterLibraryState recipeState))
+                if (!state.TryGetValue(recipe.Name, out ProfileStarterLibraryState? recipeState))
                     continue;
 
                 ProfileStarterPresets[index] = recipe with

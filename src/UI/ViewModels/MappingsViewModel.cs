@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Text.Json;
 using System.Windows.Input;
 using ControllerMapper.Core.Mvvm;
 using ControllerMapper.Input;
@@ -237,8 +236,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private string _recommendationStatusMessage;
     private string _profileStarterStatusMessage;
     private string _profileStarterChangeSummary;
-    private LeftStickPreset _selectedLeftStickPreset;
-    private RightStickPreset _selectedRightStickPreset;
+    private LeftStickPreset? _selectedLeftStickPreset;
+    private RightStickPreset? _selectedRightStickPreset;
     private GameRecommendation? _selectedGameRecommendation;
     private ProfileStarterPreset? _selectedProfileStarter;
     private string _profileStarterEditorName;
@@ -248,8 +247,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private string _profileStarterCategoryFilter;
     private bool _profileStarterFavoritesOnly;
     private ProfileStarterSortOption _selectedProfileStarterSortOption;
-    private LeftStickPreset _profileStarterEditorLeftPreset;
-    private RightStickPreset _profileStarterEditorRightPreset;
+    private LeftStickPreset? _profileStarterEditorLeftPreset;
+    private RightStickPreset? _profileStarterEditorRightPreset;
     private bool _applyProfileStarterButtons;
     private bool _applyProfileStarterSticks;
     private bool _applyProfileStarterTriggers;
@@ -269,7 +268,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private string _layerStatusMessage = "";
     private readonly List<Macro> _macroList;
     private Macro? _selectedMacro;
-    private MacroStepKind _newStepKind = MacroStepKind.Keyboard;
+    private MacroStepKind _newStepKind = MacroStepKind.KeyTap;
     private Key _newStepKey = Key.A;
     private ControllerMapper.Mouse.MouseButton _newStepMouse =
         ControllerMapper.Mouse.MouseButton.Left;
@@ -280,8 +279,142 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private System.Windows.Threading.DispatcherTimer? _mouseStickTimer;
     private string _mouseStickReadout = "";
     private readonly List<RadialMenu> _radialMenuList;
-    private RadialMenuChoice _selectedRadialMenu;
+    private RadialMenuChoice? _selectedRadialMenu;
     private bool _syncingRadial;
+
+    /// <summary>
+    /// Builds the page from the mapper's current state. The order matters: the stick presets come
+    /// before the stick refreshes and the stored recipes (both match presets by name or value), the
+    /// built-in starters before the stored recipes (which are renamed on a clash), the rows before
+    /// the layers (which load them), and the stored recipes before their favourite marks.
+    /// </summary>
+    public MappingsViewModel(IInputMapper mapper, ControllerVisualizerViewModel visualizer, VirtualControllerViewModel virtualPad)
+    {
+        _mapper = mapper;
+        Visualizer = visualizer;
+        VirtualPad = virtualPad;
+        _profileStarterRecipeStore = new ProfileStarterRecipeStore();
+        _profileStarterLibraryPreferencesStore = new ProfileStarterLibraryPreferencesStore();
+        _comboMappings = new List<ComboMapping>();
+        _keySequenceMappings = new List<KeySequenceMapping>();
+        _buttonGestureMappings = new List<ButtonGestureMapping>();
+        _layers = new List<ShiftLayer>();
+        _macroList = new List<Macro>();
+        _radialMenuList = new List<RadialMenu>();
+
+        Mappings = new ObservableCollection<MappingItemViewModel>(ControllerInputCatalog.Buttons.Select(button =>
+            new MappingItemViewModel(new ControllerMapping(button, MappingOutput.Disabled), ApplyItem)));
+        ProfileStarterPresets = new ObservableCollection<ProfileStarterPreset>
+        {
+            CreateFpsProfileStarter(),
+            CreateActionProfileStarter(),
+            CreateMinimalProfileStarter()
+        };
+        VisibleProfileStarterPresets = new ObservableCollection<ProfileStarterPreset>();
+        ProfileStarterCategories = new ObservableCollection<string>();
+        Combos = new ObservableCollection<ComboMapping>();
+        KeySequences = new ObservableCollection<KeySequenceMapping>();
+        ButtonGestures = new ObservableCollection<ButtonGestureMapping>();
+        Diagnostics = new ObservableCollection<MappingDiagnostic>();
+        ProfileStarterChangePreview = new ObservableCollection<ProfileStarterChangePreviewItem>();
+        KeyboardMouseItems = new ObservableCollection<KeyboardMouseItemViewModel>();
+        LayerTabs = new ObservableCollection<LayerTabViewModel>();
+        Macros = new ObservableCollection<Macro>();
+        SelectedMacroSteps = new ObservableCollection<MacroStepRow>();
+        RadialMenus = new ObservableCollection<RadialMenuChoice>();
+        RadialSlices = new ObservableCollection<RadialSliceViewModel>();
+
+        // The lists the page offers. Triggers and advanced mappings take the kinds CreateOutput
+        // builds; a combo must do something, so it has no Disabled.
+        OutputKinds = MappingOutputKinds.ForButtons;
+        TriggerOutputKinds = MappingOutputKinds.ForButtons
+            .Where(kind => CreateOutput(kind, Key.A).Kind == kind)
+            .ToArray();
+        AdvancedOutputKinds = TriggerOutputKinds.Where(kind => kind != MappingOutputKind.Disabled).ToArray();
+        LeftStickPresets =
+        [
+            new LeftStickPreset("WASD Classic", "W, A, S and D, with a light dead zone.", 0.3f, Key.W, Key.S, Key.A, Key.D)
+        ];
+        RightStickPresets =
+        [
+            new RightStickPreset("FPS", "Fast, steady aim for shooters.", 1800f, 1200f, 0.12f, 0.2f, 1.6f),
+            new RightStickPreset("Balanced", "An even camera for most games.", 1200f, 1000f, 0.15f, 0.3f, 1f)
+        ];
+        GameRecommendations =
+        [
+            new GameRecommendation("Shooter", "WASD Classic", "FPS"),
+            new GameRecommendation("Adventure", "WASD Classic", "Balanced")
+        ];
+        ProfileStarterSortOptions = Enum.GetValues<ProfileStarterSortMode>()
+            .Select(mode => new ProfileStarterSortOption(mode))
+            .ToArray();
+        CrosshairColors = ["#00FF00", "#FF3B30", "#00E5FF", "#FFEB3B", "#FF00FF", "#FFFFFF"];
+        ComboSideChoices = ControllerInputCatalog.Buttons.Prepend(ControllerButtons.None)
+            .Select(button => new ComboSideChoice(button))
+            .ToArray();
+        MacroStepKinds = Enum.GetValues<MacroStepKind>();
+        MacroMouseButtons = Enum.GetValues<ControllerMapper.Mouse.MouseButton>();
+
+        _advancedStatusMessage = Localization.Localizer.T("Vm.Adv.Idle");
+        _simulationStatusMessage = Localization.Localizer.T("Vm.Sim.Idle");
+        _recommendationStatusMessage = Localization.Localizer.T("Vm.Rec.Idle");
+        _profileStarterStatusMessage = Localization.Localizer.T("Vm.Starter.Idle");
+        _profileStarterChangeSummary = string.Empty;
+        _profileStarterEditorName = string.Empty;
+        _profileStarterEditorDescription = string.Empty;
+        _profileStarterEditorCategory = ProfileStarterPreset.CustomCategory;
+        _profileStarterSearchText = string.Empty;
+        _profileStarterCategoryFilter = ProfileStarterLibraryFilter.AllCategories;
+        _selectedProfileStarterSortOption = ProfileStarterSortOptions[0];
+        _applyProfileStarterButtons = true;
+        _applyProfileStarterSticks = true;
+        _applyProfileStarterTriggers = true;
+        _isMapperEnabled = mapper.IsEnabled;
+
+        NewComboCommand = new RelayCommand(PrepareNewCombo);
+        SaveComboCommand = new RelayCommand(SaveCombo);
+        DeleteComboCommand = new RelayCommand(DeleteSelectedCombo);
+        NewKeySequenceCommand = new RelayCommand(PrepareNewKeySequence);
+        SaveKeySequenceCommand = new RelayCommand(SaveKeySequence);
+        DeleteKeySequenceCommand = new RelayCommand(DeleteSelectedKeySequence);
+        NewButtonGestureCommand = new RelayCommand(PrepareNewButtonGesture);
+        SaveButtonGestureCommand = new RelayCommand(SaveButtonGesture);
+        DeleteButtonGestureCommand = new RelayCommand(DeleteSelectedButtonGesture);
+        SimulateSelectedMappingCommand = new RelayCommand(SimulateSelectedMapping);
+        RepairReservedMappingsCommand = new RelayCommand(RepairReservedMappings);
+        CopyDiagnosticsCommand = new RelayCommand(CopyDiagnostics);
+        ExportDiagnosticsCommand = new RelayCommand(ExportDiagnostics);
+        ApplyGameRecommendationCommand = new RelayCommand(ApplyGameRecommendation);
+        ApplyProfileStarterCommand = new RelayCommand(ApplyProfileStarter);
+        UndoProfileStarterApplicationCommand = new RelayCommand(UndoProfileStarterApplication);
+        ImportProfileStarterCommand = new RelayCommand(ImportProfileStarter);
+        ExportProfileStarterCommand = new RelayCommand(ExportProfileStarter);
+        DuplicateProfileStarterCommand = new RelayCommand(DuplicateProfileStarter);
+        SaveProfileStarterEditsCommand = new RelayCommand(SaveProfileStarterEdits);
+        CaptureCurrentProfileStarterCommand = new RelayCommand(CaptureCurrentProfileStarter);
+        DeleteProfileStarterCommand = new RelayCommand(DeleteProfileStarter);
+        ClearProfileStarterFilterCommand = new RelayCommand(ClearProfileStarterFilter);
+        ToggleProfileStarterFavoriteCommand = new RelayCommand(ToggleProfileStarterFavorite);
+
+        _mapper.EnabledChanged += OnEnabledChanged;
+        _mapper.MappingsChanged += OnMappingsChanged;
+        InitializeCrosshair();
+        RefreshLeftStickKeyboardMapping();
+        RefreshRightStickMouseMapping();
+        RefreshRightStickKeyboardMapping();
+        RefreshTriggerMappings();
+        RefreshGyroMapping();
+        InitializeKeyboardMouse();
+        InitializeLayers();
+        InitializeMacros();
+        InitializeMouseStick();
+        InitializeRadial();
+        RefreshAdvancedMappings();
+        RefreshDiagnostics();
+        LoadPersistedProfileStarters();
+        LoadProfileStarterLibraryPreferences();
+        RefreshProfileStarterLibrary(refreshCategories: true);
+    }
 
     public ObservableCollection<MappingItemViewModel> Mappings { get; }
     public ControllerVisualizerViewModel Visualizer { get; }
@@ -416,7 +549,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         {
             if (SetProperty(ref _profileStarterSearchText, value))
             {
-                RefreshProfileStarterLibrary(persistPreferences: true);
+                RefreshProfileStarterLibrary();
             }
         }
     }
@@ -432,10 +565,10 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                 ? "*"
                 : value;
             // The library is refreshed only on a real change. The same applies to search,
-            // favourites and sort, each of which persists preferences.
+            // favourites and sort.
             if (SetProperty(ref _profileStarterCategoryFilter, normalized))
             {
-                RefreshProfileStarterLibrary(persistPreferences: true);
+                RefreshProfileStarterLibrary();
             }
         }
     }
@@ -450,7 +583,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         {
             if (SetProperty(ref _profileStarterFavoritesOnly, value))
             {
-                RefreshProfileStarterLibrary(persistPreferences: true);
+                RefreshProfileStarterLibrary();
             }
         }
     }
@@ -462,7 +595,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         {
             if (SetProperty(ref _selectedProfileStarterSortOption, value))
             {
-                RefreshProfileStarterLibrary(persistPreferences: true);
+                RefreshProfileStarterLibrary();
             }
         }
     }
@@ -474,13 +607,13 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             ? Localization.Localizer.T("Recipe.Favorited")
             : Localization.Localizer.T("Recipe.Favorite");
 
-    public LeftStickPreset ProfileStarterEditorLeftPreset
+    public LeftStickPreset? ProfileStarterEditorLeftPreset
     {
         get => _profileStarterEditorLeftPreset;
         set => SetProperty(ref _profileStarterEditorLeftPreset, value);
     }
 
-    public RightStickPreset ProfileStarterEditorRightPreset
+    public RightStickPreset? ProfileStarterEditorRightPreset
     {
         get => _profileStarterEditorRightPreset;
         set => SetProperty(ref _profileStarterEditorRightPreset, value);
@@ -609,11 +742,11 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             {
                 _editingButtonGestureId = gesture.Id;
                 _buttonGestureInput = gesture.Input;
-                // Each gesture slot counts as enabled when its output kind is not None, so a
+                // Each gesture slot counts as enabled when its output kind is not Disabled, so a
                 // disabled slot still loads a key for the editor.
-                _gestureTapEnabled = gesture.TapOutput.Kind != MappingOutputKind.None;
-                _gestureHoldEnabled = gesture.HoldOutput.Kind != MappingOutputKind.None;
-                _gestureDoubleTapEnabled = gesture.DoubleTapOutput.Kind != MappingOutputKind.None;
+                _gestureTapEnabled = gesture.TapOutput.Kind != MappingOutputKind.Disabled;
+                _gestureHoldEnabled = gesture.HoldOutput.Kind != MappingOutputKind.Disabled;
+                _gestureDoubleTapEnabled = gesture.DoubleTapOutput.Kind != MappingOutputKind.Disabled;
                 _gestureTapKey = KeyForKeyboardOutput(gesture.TapOutput);
                 _gestureHoldKey = KeyForKeyboardOutput(gesture.HoldOutput);
                 _gestureDoubleTapKey = KeyForKeyboardOutput(gesture.DoubleTapOutput);
@@ -673,6 +806,10 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         }
     }
 
+    public bool IsComboFirstDesktop => _comboFirstDesktop.HasValue;
+
+    public bool IsComboSecondDesktop => _comboSecondDesktop.HasValue;
+
     public string ComboFirstDesktopDisplay => DesktopPartDisplay(_comboFirstDesktop);
 
     public string ComboSecondDesktopDisplay => DesktopPartDisplay(_comboSecondDesktop);
@@ -691,7 +828,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
         // The key that comes from the protected-key callback is refused, so a combo can never
         // claim it. The check only runs for key input and only when a callback is set.
-        if (input.Kind == InputKind.Key && _protectedKey?.Invoke() is { } protectedKey && protectedKey == input.Key)
+        if (input.Kind == DesktopInputKind.Key && _protectedKey?.Invoke() is { } protectedKey && protectedKey == input.Key)
         {
             AdvancedStatusMessage =
                 Localization.Localizer.F("Km.Status.Hotkey", input.DisplayName);

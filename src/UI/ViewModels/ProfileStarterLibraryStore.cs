@@ -1,7 +1,3 @@
-using System.Text.Json;
-using ControllerMapper.Mapping;
-using ControllerMapper.Utilities;
-
 namespace ControllerMapper.UI.ViewModels;
 
 /// <summary>

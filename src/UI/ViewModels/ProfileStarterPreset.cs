@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ControllerMapper.Input;
 using ControllerMapper.Mapping;
 

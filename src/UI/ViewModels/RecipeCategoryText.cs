@@ -6,7 +6,7 @@ public static class RecipeCategoryText
     /// Maps stored category keys, including Portuguese spellings, to localized text; "*" means all
     /// categories, and unknown categories are shown unchanged.
     /// </summary>
-    public static string Display(string category) => category switch
+    public static string Display(string? category) => category switch
     {
         null or "" => string.Empty,
         "*" => Localization.Localizer.T("Recipe.Category.All"),

@@ -1,12 +1,5 @@
-using System.Windows;
-using System.Windows.Controls;
 using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
-using ControllerMapper.Profiles;
-using ControllerMapper.Profiles.Sharing;
-using ControllerMapper.Services;
-using ControllerMapper.UI.ViewModels.Mapping;
-using Microsoft.Win32;
 
 namespace ControllerMapper.UI.ViewModels;
 
