@@ -516,8 +516,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // A new item starts disabled with no output, so adding an input does not change behaviour
-        // until it is configured.
+        // A new item starts with no output and keeps the original input, so adding an input does
+        // not change behaviour until it is configured.
         var item = new KeyboardMouseItemViewModel(
             new KeyboardMouseMapping(Guid.NewGuid(), input.Canonical, MappingOutput.Disabled, KeepOriginal: true),
             OnKeyboardMouseItemChanged);
