@@ -322,6 +322,42 @@ public sealed partial class ViGEmVirtualController : IVirtualController
         _logger.Information($"Virtual {requested} controller connected{(slot is { } s ? $" as XInput slot {s + 1}" : string.Empty)}.");
     }
 
+    /// <summary>
+    /// Creates the client on the worker. A missing or refused bus sets the Error status with its
+    /// message and returns false; no retry follows, so the next attempt waits for a Configure call.
+    /// </summary>
+    private bool EnsureClient()
+    {
+        lock (_syncRoot)
+        {
+            if (_client is not null)
+            {
+                return true;
+            }
+        }
+
+        try
+        {
+            ViGEmClient client = new();
+            lock (_syncRoot)
+            {
+                _client = client;
+            }
+
+            return true;
+        }
+        catch (Exception exception) when (exception is VigemBusNotFoundException or VigemBusAccessFailedException)
+        {
+            _logger.Error("ViGEmBus is not available; the virtual controller is off.", exception);
+            lock (_syncRoot)
+            {
+                SetStatusLocked(new VirtualControllerStatus(VirtualControllerState.Error, _requestedType, null, ErrorMessage: exception.Message));
+            }
+
+            return false;
+        }
+    }
+
     private static int? WaitForUserIndex(IXbox360Controller pad)
     {
         Stopwatch timer = Stopwatch.StartNew();
