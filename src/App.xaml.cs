@@ -1,5 +1,6 @@
 using System.Windows;
 
+using ControllerMapper.Input;
 using ControllerMapper.Services;
 using ControllerMapper.Services.Logging;
 
@@ -12,6 +13,7 @@ public partial class App
 {
     private FileAppLogger? _logger;
     private HidHideService? _hidHide;
+    private CompositeControllerProvider? _controllerProvider;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -20,10 +22,13 @@ public partial class App
         _logger.Information("Nebula Controller Mapper is starting.");
         _hidHide = new HidHideService();
         _hidHide.Reconcile();
+        _controllerProvider = new CompositeControllerProvider(_logger);
+        _controllerProvider.Start();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         // The chosen pads must not stay hidden once the app is gone.
         _hidHide?.Dispose();
