@@ -333,12 +333,12 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         AdvancedOutputKinds = TriggerOutputKinds.Where(kind => kind != MappingOutputKind.Disabled).ToArray();
         LeftStickPresets =
         [
-            new LeftStickPreset("WASD Classic", "W, A, S and D, with a light dead zone.", 0.3f, Key.W, Key.S, Key.A, Key.D)
+            new LeftStickPreset("WASD Classic", "W, A, S and D, with a light dead zone.", 0.35f, Key.W, Key.S, Key.A, Key.D)
         ];
         RightStickPresets =
         [
             new RightStickPreset("FPS", "Fast, steady aim for shooters.", 1800f, 1200f, 0.12f, 0.2f, 1.6f),
-            new RightStickPreset("Balanced", "An even camera for most games.", 1200f, 1000f, 0.15f, 0.3f, 1f)
+            new RightStickPreset("Balanced", "An even camera for most games.", 1200f, 900f, 0.15f, 0.25f, 1f)
         ];
         GameRecommendations =
         [
