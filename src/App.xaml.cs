@@ -1,6 +1,10 @@
 using System.Windows;
 
 using ControllerMapper.Input;
+using ControllerMapper.Input.Desktop;
+using ControllerMapper.Keyboard;
+using ControllerMapper.Mapping;
+using ControllerMapper.Mouse;
 using ControllerMapper.Services.Logging;
 
 namespace ControllerMapper;
@@ -12,6 +16,9 @@ public partial class App
 {
     private FileAppLogger? _logger;
     private CompositeControllerProvider? _controllerProvider;
+    private LowLevelDesktopInputHook? _desktopHook;
+    private RawMouseInput? _rawMouse;
+    private ControllerInputMapper? _mapper;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -20,10 +27,26 @@ public partial class App
         _logger.Information("Nebula Controller Mapper is starting.");
         _controllerProvider = new CompositeControllerProvider(_logger);
         _controllerProvider.Start();
+        _desktopHook = new LowLevelDesktopInputHook(_logger);
+        _rawMouse = new RawMouseInput(_logger);
+        _mapper = new ControllerInputMapper(
+            _controllerProvider,
+            new SendInputKeyboardOutput(_logger),
+            new SendInputMouseOutput(_logger),
+            _logger,
+            desktopHook: _desktopHook,
+            rawMouse: _rawMouse);
+        // The mapper starts with Pro features unlocked; they stay locked until the licence says
+        // otherwise.
+        _mapper.SetProUnlocked(false);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // The mapper goes first: it stops its loop, unhooks and releases what it holds.
+        _mapper?.Dispose();
+        _desktopHook?.Dispose();
+        _rawMouse?.Dispose();
         _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         base.OnExit(e);
