@@ -127,4 +127,13 @@ public sealed class ProfileStarterLibraryTests
         IReadOnlyList<ProfileStarterPreset> Sorted(ProfileStarterSortMode mode) =>
             ProfileStarterLibraryFilter.Apply(recipes, null, "*", sortMode: mode);
     }
+
+    [Fact]
+    public void EverySortModeAndMacroStepKindHasItsText()
+    {
+        Assert.All(Enum.GetValues<ProfileStarterSortMode>(), mode =>
+            Assert.NotEqual($"Recipe.Sort.{mode}", new ProfileStarterSortOption(mode).Name));
+        Assert.All(Enum.GetValues<MacroStepKind>(), kind =>
+            Assert.NotEqual($"Macro.Kind.{kind}", Localizer.T($"Macro.Kind.{kind}")));
+    }
 }
