@@ -24,7 +24,6 @@ public sealed class RawMouseInput : IRawMouseInput, IDisposable
     private const ushort MouseUsage = 0x02;
     private const uint RegisterInputSink = 0x00000100;
     private const uint RegisterRemove = 0x00000001;
-    private const string WindowClassName = "NebulaControllerMapper.RawMouse";
     private static readonly nint MessageOnlyParent = -3;
 
     private delegate nint WindowProc(nint window, uint message, nint wParam, nint lParam);
@@ -44,6 +43,9 @@ public sealed class RawMouseInput : IRawMouseInput, IDisposable
 
     [DllImport("user32.dll")]
     private static extern bool DestroyWindow(nint window);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern bool UnregisterClass(string className, nint instance);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern nint DefWindowProc(nint window, uint message, nint wParam, nint lParam);
@@ -67,6 +69,8 @@ public sealed class RawMouseInput : IRawMouseInput, IDisposable
     private readonly object _syncRoot = new();
     // Kept in a field so the delegate Windows calls is never collected.
     private readonly WindowProc _windowProc;
+    // Each instance registers its own class, whose window procedure is this instance's delegate.
+    private readonly string _windowClassName = "NebulaControllerMapper.RawMouse." + Guid.NewGuid().ToString("N");
     private readonly ManualResetEventSlim _ready = new(false);
     private Thread? _thread;
     private nint _window;
@@ -162,11 +166,10 @@ public sealed class RawMouseInput : IRawMouseInput, IDisposable
             Size = (uint)Marshal.SizeOf<NativeWindowClass>(),
             WindowProc = Marshal.GetFunctionPointerForDelegate(_windowProc),
             Instance = instance,
-            ClassName = WindowClassName
+            ClassName = _windowClassName
         };
-        // A second instance finds the class already registered, which is fine.
         RegisterClassEx(windowClass);
-        _window = CreateWindowEx(0, WindowClassName, string.Empty, 0, 0, 0, 0, 0, MessageOnlyParent, 0, instance, 0);
+        _window = CreateWindowEx(0, _windowClassName, string.Empty, 0, 0, 0, 0, 0, MessageOnlyParent, 0, instance, 0);
         if (_window == 0)
         {
             _logger.Error("Creating the raw mouse input window failed.", new Win32Exception(Marshal.GetLastWin32Error()));
@@ -179,6 +182,8 @@ public sealed class RawMouseInput : IRawMouseInput, IDisposable
         {
             DispatchMessage(message);
         }
+
+        UnregisterClass(_windowClassName, instance);
     }
 
     private nint OnWindowMessage(nint window, uint message, nint wParam, nint lParam)
