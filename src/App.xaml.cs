@@ -48,8 +48,9 @@ public partial class App
             new SendInputKeyboardOutput(_logger),
             new SendInputMouseOutput(_logger),
             _logger,
-            desktopHook: _desktopHook,
-            rawMouse: _rawMouse);
+            _virtualController,
+            _desktopHook,
+            _rawMouse);
         // The mapper starts with Pro features unlocked; they stay locked until the licence says
         // otherwise.
         _mapper.SetProUnlocked(false);
@@ -57,7 +58,8 @@ public partial class App
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The mapper goes first: it stops its loop, unhooks and releases what it holds.
+        // The mapper goes first: it stops its loop, unhooks, releases what it holds and unplugs
+        // the virtual pad.
         _mapper?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
