@@ -5,6 +5,7 @@ using ControllerMapper.Input.Desktop;
 using ControllerMapper.Keyboard;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
+using ControllerMapper.Profiles;
 using ControllerMapper.Services.Logging;
 
 namespace ControllerMapper;
@@ -19,6 +20,8 @@ public partial class App
     private LowLevelDesktopInputHook? _desktopHook;
     private RawMouseInput? _rawMouse;
     private ControllerInputMapper? _mapper;
+    private ProfileManager? _profileManager;
+    private MapperShortcutHandler? _shortcuts;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -39,12 +42,16 @@ public partial class App
         // The mapper starts with Pro features unlocked; they stay locked until the licence says
         // otherwise.
         _mapper.SetProUnlocked(false);
+        _profileManager = new ProfileManager(_mapper, _logger);
+        _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         // The mapper goes first: it stops its loop, unhooks and releases what it holds.
         _mapper?.Dispose();
+        _shortcuts?.Dispose();
+        _profileManager?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
         _controllerProvider?.Dispose();
