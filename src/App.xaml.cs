@@ -1,5 +1,11 @@
 using System.Windows;
 
+using ControllerMapper.Input;
+using ControllerMapper.Input.Desktop;
+using ControllerMapper.Keyboard;
+using ControllerMapper.Mapping;
+using ControllerMapper.Mouse;
+using ControllerMapper.Profiles;
 using ControllerMapper.Services.Logging;
 
 namespace ControllerMapper;
@@ -10,16 +16,45 @@ namespace ControllerMapper;
 public partial class App
 {
     private FileAppLogger? _logger;
+    private CompositeControllerProvider? _controllerProvider;
+    private LowLevelDesktopInputHook? _desktopHook;
+    private RawMouseInput? _rawMouse;
+    private ControllerInputMapper? _mapper;
+    private ProfileManager? _profileManager;
+    private MapperShortcutHandler? _shortcuts;
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         _logger = new FileAppLogger();
         _logger.Information("Nebula Controller Mapper is starting.");
+        _controllerProvider = new CompositeControllerProvider(_logger);
+        _controllerProvider.Start();
+        _desktopHook = new LowLevelDesktopInputHook(_logger);
+        _rawMouse = new RawMouseInput(_logger);
+        _mapper = new ControllerInputMapper(
+            _controllerProvider,
+            new SendInputKeyboardOutput(_logger),
+            new SendInputMouseOutput(_logger),
+            _logger,
+            desktopHook: _desktopHook,
+            rawMouse: _rawMouse);
+        // The mapper starts with Pro features unlocked; they stay locked until the licence says
+        // otherwise.
+        _mapper.SetProUnlocked(false);
+        _profileManager = new ProfileManager(_mapper, _logger);
+        _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // The mapper goes first: it stops its loop, unhooks and releases what it holds.
+        _mapper?.Dispose();
+        _shortcuts?.Dispose();
+        _profileManager?.Dispose();
+        _desktopHook?.Dispose();
+        _rawMouse?.Dispose();
+        _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         base.OnExit(e);
     }
