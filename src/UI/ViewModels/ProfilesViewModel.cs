@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows;
-using System.Windows.Threading;
 using ControllerMapper.Core.Mvvm;
 using ControllerMapper.Localization;
 using ControllerMapper.FiveM;
