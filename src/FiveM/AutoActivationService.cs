@@ -205,8 +205,9 @@ public sealed class AutoActivationService : IAutoActivationService, IDisposable
     }
 
     /// <summary>
-    /// Changes the state and saves it; when the file cannot be written, the change is undone and
-    /// the exception goes to the caller. The rules are then applied to the focused process again.
+    /// Changes the state and saves it; when the change is refused or the file cannot be written,
+    /// the old state is put back and the exception goes to the caller. The rules are then applied
+    /// to the focused process again.
     /// </summary>
     private void Change(Action change)
     {
