@@ -2,11 +2,14 @@ using System.Windows;
 
 using ControllerMapper.Input;
 using ControllerMapper.Input.Desktop;
+using ControllerMapper.Input.Sdl3;
+using ControllerMapper.Input.XInput;
 using ControllerMapper.Keyboard;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
 using ControllerMapper.Profiles;
 using ControllerMapper.Services.Logging;
+using ControllerMapper.VirtualController;
 
 namespace ControllerMapper;
 
@@ -17,6 +20,8 @@ public partial class App
 {
     private FileAppLogger? _logger;
     private CompositeControllerProvider? _controllerProvider;
+    private ViGEmVirtualController? _virtualController;
+    private VirtualPadReadbackFilter? _readbackFilter;
     private LowLevelDesktopInputHook? _desktopHook;
     private RawMouseInput? _rawMouse;
     private ControllerInputMapper? _mapper;
@@ -28,7 +33,12 @@ public partial class App
         base.OnStartup(e);
         _logger = new FileAppLogger();
         _logger.Information("Nebula Controller Mapper is starting.");
-        _controllerProvider = new CompositeControllerProvider(_logger);
+        XInputControllerProvider xInput = new(_logger);
+        Sdl3ControllerProvider sdl = new(_logger);
+        _controllerProvider = new CompositeControllerProvider(xInput, sdl);
+        _virtualController = new ViGEmVirtualController(_logger);
+        // While the virtual pad is plugged in, the readers skip it, so the app never reads its own pad.
+        _readbackFilter = new VirtualPadReadbackFilter(_virtualController, xInput.SetIgnoredSlot, sdl.SetVirtualDeviceFilter);
         _controllerProvider.Start();
         _desktopHook = new LowLevelDesktopInputHook(_logger);
         _rawMouse = new RawMouseInput(_logger);
@@ -37,8 +47,9 @@ public partial class App
             new SendInputKeyboardOutput(_logger),
             new SendInputMouseOutput(_logger),
             _logger,
-            desktopHook: _desktopHook,
-            rawMouse: _rawMouse);
+            _virtualController,
+            _desktopHook,
+            _rawMouse);
         // The mapper starts with Pro features unlocked; they stay locked until the licence says
         // otherwise.
         _mapper.SetProUnlocked(false);
@@ -48,12 +59,15 @@ public partial class App
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The mapper goes first: it stops its loop, unhooks and releases what it holds.
+        // The mapper goes first: it stops its loop, unhooks, releases what it holds and unplugs
+        // the virtual pad.
         _mapper?.Dispose();
         _shortcuts?.Dispose();
         _profileManager?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
+        _readbackFilter?.Dispose();
+        _virtualController?.Dispose();
         _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         base.OnExit(e);
