@@ -25,7 +25,7 @@ public sealed record LicenseStatus(
 {
     /// <summary>
     /// Paid features stay unlocked during the grace window as well as under a full Pro licence, so
-    /// callers need not check Grace separately; any other state reports false.
+    /// callers need not check ActiveOffline separately; any other state reports false.
     /// </summary>
-    public bool IsPro => State is LicenseState.Pro or LicenseState.Grace;
+    public bool IsPro => State is LicenseState.Active or LicenseState.ActiveOffline;
 }
