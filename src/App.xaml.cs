@@ -3,6 +3,7 @@ using System.Windows;
 using ControllerMapper.Input;
 using ControllerMapper.Input.Desktop;
 using ControllerMapper.Keyboard;
+using ControllerMapper.Licensing;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
 using ControllerMapper.Services.Logging;
@@ -19,6 +20,8 @@ public partial class App
     private LowLevelDesktopInputHook? _desktopHook;
     private RawMouseInput? _rawMouse;
     private ControllerInputMapper? _mapper;
+    private LicenseService? _license;
+    private LicenseGate? _licenseGate;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -36,13 +39,16 @@ public partial class App
             _logger,
             desktopHook: _desktopHook,
             rawMouse: _rawMouse);
-        // The mapper starts with Pro features unlocked; they stay locked until the licence says
-        // otherwise.
-        _mapper.SetProUnlocked(false);
+        // The mapper starts with Pro features unlocked: the gate sets the lock from the stored licence
+        // before anything enables the mapper, then follows the licence and rechecks it.
+        _license = new LicenseService(LicenseConfig.Default);
+        _licenseGate = new LicenseGate(_license, _mapper);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // The licence gate stops before the mapper, so no recheck reaches a disposed mapper.
+        _licenseGate?.Dispose();
         // The mapper goes first: it stops its loop, unhooks and releases what it holds.
         _mapper?.Dispose();
         _desktopHook?.Dispose();

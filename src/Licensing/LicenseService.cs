@@ -158,8 +158,8 @@ public sealed class LicenseService
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            SetStatus(Status with { State = LicenseState.Checking });
-            return SetStatus(await call().ConfigureAwait(false));
+            LicenseStatus status = await call().ConfigureAwait(false);
+            return status == Status ? status : SetStatus(status);
         }
         finally
         {
@@ -294,9 +294,13 @@ public sealed class LicenseService
         return LicenseProblem.None;
     }
 
-    /// <summary>POSTs a form to {ApiBaseUrl}/v1/licenses/{action}; no usable answer becomes NoConnection.</summary>
+    /// <summary>
+    /// Shows Checking and POSTs a form to {ApiBaseUrl}/v1/licenses/{action}; no usable answer becomes
+    /// NoConnection.
+    /// </summary>
     private async Task<LicenseApiResult> PostAsync(string action, Dictionary<string, string> form)
     {
+        SetStatus(Status with { State = LicenseState.Checking });
         try
         {
             using HttpRequestMessage request = new(HttpMethod.Post, Config.ApiBaseUrl.TrimEnd('/') + "/v1/licenses/" + action)

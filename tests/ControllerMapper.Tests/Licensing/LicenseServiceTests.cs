@@ -2,10 +2,16 @@ using System.Buffers.Text;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
 
+using ControllerMapper.Input;
+using ControllerMapper.Keyboard;
 using ControllerMapper.Licensing;
+using ControllerMapper.Mapping;
+using ControllerMapper.Mouse;
+using ControllerMapper.Services.Logging;
 using ControllerMapper.Stubs.LicenseServer;
 
 namespace ControllerMapper.Tests.Licensing;
@@ -28,16 +34,19 @@ public sealed class LicenseServiceTests : IDisposable
     private string StorePath => Path.Combine(_folder, "license.json");
 
     [Fact]
-    public async Task ActivatingAKeyIsRefusedByTheServerAndNothingIsStored()
+    public async Task ActivatingAKeyIsRefusedByTheServerNothingIsStoredAndTheMapperStaysLocked()
     {
         LicenseService service = new(LicenseConfig.Default with { ApiBaseUrl = _server.BaseUrl }, storageFolder: _folder, machineFingerprint: Machine);
         List<LicenseState> seen = [];
         service.Changed += (_, _) => seen.Add(service.Status.State);
+        using ControllerInputMapper mapper = Mapper();
+        using LicenseGate gate = new(service, mapper);
+        Assert.False(mapper.ProUnlocked);
 
         LicenseStatus status = await service.ActivateAsync("  ABCD-1234-EFGH  ");
 
         Assert.Equal((LicenseState.Free, LicenseProblem.InvalidKey), (status.State, status.Problem));
-        Assert.False(service.Status.IsPro);
+        Assert.False(mapper.ProUnlocked);
         Assert.Null(status.MaskedKey);
         Assert.Equal([LicenseState.Checking, LicenseState.Free], seen);
         Assert.False(File.Exists(StorePath));
@@ -118,6 +127,30 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.False(File.Exists(StorePath));
     }
 
+    [Fact]
+    public async Task TheGateSetsTheLockFromTheStoredLicenceThenFollowsTheStartUpRecheck()
+    {
+        Store(Token(_signer, Machine, _clock.Now.AddDays(-1)));
+        using ControllerInputMapper mapper = Mapper();
+        mapper.SetProUnlocked(false);
+        List<bool> unlocked = [];
+        TaskCompletionSource relocked = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        mapper.ProUnlockedChanged += (_, _) =>
+        {
+            unlocked.Add(mapper.ProUnlocked);
+            if (!mapper.ProUnlocked)
+            {
+                relocked.TrySetResult();
+            }
+        };
+
+        using LicenseGate gate = new(Service(), mapper);
+        await relocked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal([true, false], unlocked);
+        Assert.Equal("/v1/licenses/validate", _server.Requests.Single().Path);
+    }
+
     [Theory]
     [InlineData(0L, 100002L, "key")]
     [InlineData(100001L, 0L, "key")]
@@ -168,6 +201,18 @@ public sealed class LicenseServiceTests : IDisposable
             ["checked_at"] = checkedAt.ToUnixTimeSeconds(),
         });
         return Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(key.SignData(payload, HashAlgorithmName.SHA256));
+    }
+
+    private static ControllerInputMapper Mapper() => new(
+        Inert.Of<IControllerProvider>(), Inert.Of<IKeyboardOutput>(), Inert.Of<IMouseOutput>(), Inert.Of<IAppLogger>());
+
+    /// <summary>An interface whose members do nothing and return defaults.</summary>
+    public class Inert : DispatchProxy
+    {
+        public static T Of<T>() where T : class => Create<T, Inert>();
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
     }
 
     private sealed class Clock : TimeProvider
