@@ -5,6 +5,7 @@ using ControllerMapper.Input.Desktop;
 using ControllerMapper.Input.Sdl3;
 using ControllerMapper.Input.XInput;
 using ControllerMapper.Keyboard;
+using ControllerMapper.Licensing;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
 using ControllerMapper.Services;
@@ -29,6 +30,8 @@ public partial class App
     private VirtualPadReadbackFilter? _readbackFilter;
     private ProfileManager? _profileManager;
     private MapperShortcutHandler? _shortcuts;
+    private LicenseService? _license;
+    private LicenseGate? _licenseGate;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -54,15 +57,18 @@ public partial class App
             _virtualController,
             _desktopHook,
             _rawMouse);
-        // The mapper starts with Pro features unlocked; they stay locked until the licence says
-        // otherwise.
-        _mapper.SetProUnlocked(false);
+        // The mapper starts with Pro features unlocked: the gate sets the lock from the stored licence
+        // before anything enables the mapper, then follows the licence and rechecks it.
+        _license = new LicenseService(LicenseConfig.Default);
+        _licenseGate = new LicenseGate(_license, _mapper);
         _profileManager = new ProfileManager(_mapper, _logger);
         _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // The licence gate stops before the mapper, so no recheck reaches a disposed mapper.
+        _licenseGate?.Dispose();
         // The mapper goes first: it stops its loop, unhooks, releases what it holds and unplugs
         // the virtual pad.
         _mapper?.Dispose();
