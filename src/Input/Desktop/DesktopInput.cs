@@ -57,4 +57,7 @@ public readonly record struct DesktopInput(DesktopInputKind Kind, Key Key, Mouse
         DesktopInputKind.MouseWheelUp => Localizer.T("Macro.Step.WheelUp"),
         _ => Localizer.T("Macro.Step.WheelDown"),
     };
+
+    /// <summary>The display name; the generated text would recurse through <see cref="Canonical"/>.</summary>
+    public override string ToString() => DisplayName;
 }
