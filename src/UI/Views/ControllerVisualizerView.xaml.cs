@@ -3,7 +3,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using WpfControl = System.Windows.Controls.UserControl;
-using Input = ControllerMapper.Input;
 
 namespace ControllerMapper.UI.Views;
 
@@ -51,9 +50,9 @@ public partial class ControllerVisualizerView : WpfControl
             typeof(ControllerVisualizerView),
             new PropertyMetadata(false, (d, e) => ((ControllerVisualizerView)d).AnimateFlip((bool)e.NewValue)));
 
-    public event EventHandler<ControllerInputSelectedEventArgs> InputSelected;
-    public event EventHandler<bool> TriggerSelected;
-    public event EventHandler FlipCompleted;
+    public event EventHandler<ControllerInputSelectedEventArgs>? InputSelected;
+    public event EventHandler<bool>? TriggerSelected;
+    public event EventHandler? FlipCompleted;
 
     public Input.ControllerButtons SelectedInput
     {
@@ -125,7 +124,7 @@ public partial class ControllerVisualizerView : WpfControl
     /// Bumpers map from both a front and a back part, so the first named part that sits on the
     /// visible face wins; returns null when none is visible.
     /// </summary>
-    public FrameworkElement GetInputElement(Input.ControllerButtons input)
+    public FrameworkElement? GetInputElement(Input.ControllerButtons input)
     {
         return PartInputs
             .Where(pair => pair.Value == input)
