@@ -6,7 +6,10 @@ using ControllerMapper.Input.Desktop;
 using ControllerMapper.Keyboard;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
+using ControllerMapper.Input.Sdl3;
+using ControllerMapper.Input.XInput;
 using ControllerMapper.Services.Logging;
+using ControllerMapper.VirtualController;
 
 namespace ControllerMapper;
 
@@ -21,13 +24,20 @@ public partial class App
     private LowLevelDesktopInputHook? _desktopHook;
     private RawMouseInput? _rawMouse;
     private ControllerInputMapper? _mapper;
+    private ViGEmVirtualController? _virtualController;
+    private VirtualPadReadbackFilter? _readbackFilter;
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
         _logger = new FileAppLogger();
         _logger.Information("Nebula Controller Mapper is starting.");
-        _controllerProvider = new CompositeControllerProvider(_logger);
+        XInputControllerProvider xInput = new(_logger);
+        Sdl3ControllerProvider sdl = new(_logger);
+        _controllerProvider = new CompositeControllerProvider(xInput, sdl);
+        _virtualController = new ViGEmVirtualController(_logger);
+        // While the virtual pad is plugged in, the readers skip it, so the app never reads its own pad.
+        _readbackFilter = new VirtualPadReadbackFilter(_virtualController, xInput.SetIgnoredSlot, sdl.SetVirtualDeviceFilter);
         _controllerProvider.Start();
         _hidHide = new HidHideService();
         _hidHide.Reconcile();
@@ -51,6 +61,8 @@ public partial class App
         _mapper?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
+        _readbackFilter?.Dispose();
+        _virtualController?.Dispose();
         _controllerProvider?.Dispose();
         _logger?.Information("Nebula Controller Mapper is exiting.");
         // The chosen pads must not stay hidden once the app is gone.
