@@ -1,13 +1,8 @@
-using System.Windows;
 using System.Windows.Threading;
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Text.Json;
 using System.Windows.Input;
 using ControllerMapper.Input;
 using ControllerMapper.Core.Mvvm;
-using ControllerMapper.Input.Desktop;
-using ControllerMapper.Input.Virtual;
 using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
 
@@ -488,7 +483,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
     public ObservableCollection<KeyboardMouseItemViewModel> KeyboardMouseItems { get; }
 
-    public HidHideViewModel HidHide { get; set; } = null!;
+    public HidHideViewModel? HidHide { get; set; }
 
     public bool HasKeyboardMouseItems => KeyboardMouseItems.Count > 0;
 
