@@ -23,7 +23,7 @@ public static class RadialRenderer
     private static readonly Brush LabelText = Frozen(new SolidColorBrush(Color.FromRgb(241, 239, 255)));
     private static readonly Brush HubFill = Frozen(new SolidColorBrush(Color.FromArgb(232, 12, 10, 32)));
 
-    public static void Draw(Canvas canvas, RadialMenuState state, Point center)
+    public static void Draw(Canvas canvas, RadialMenuState? state, Point center)
     {
         canvas.Children.Clear();
         if (state == null)
