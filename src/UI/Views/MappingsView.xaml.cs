@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using ControllerMapper.UI.ViewModels;
 using ControllerMapper.Mapping;
 using ControllerMapper.Input;
