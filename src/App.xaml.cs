@@ -3,11 +3,11 @@ using System.Windows;
 using ControllerMapper.Input;
 using ControllerMapper.Services;
 using ControllerMapper.Input.Desktop;
+using ControllerMapper.Input.Sdl3;
+using ControllerMapper.Input.XInput;
 using ControllerMapper.Keyboard;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
-using ControllerMapper.Input.Sdl3;
-using ControllerMapper.Input.XInput;
 using ControllerMapper.Services.Logging;
 using ControllerMapper.VirtualController;
 
@@ -21,11 +21,11 @@ public partial class App
     private FileAppLogger? _logger;
     private CompositeControllerProvider? _controllerProvider;
     private HidHideService? _hidHide;
+    private ViGEmVirtualController? _virtualController;
+    private VirtualPadReadbackFilter? _readbackFilter;
     private LowLevelDesktopInputHook? _desktopHook;
     private RawMouseInput? _rawMouse;
     private ControllerInputMapper? _mapper;
-    private ViGEmVirtualController? _virtualController;
-    private VirtualPadReadbackFilter? _readbackFilter;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -48,8 +48,9 @@ public partial class App
             new SendInputKeyboardOutput(_logger),
             new SendInputMouseOutput(_logger),
             _logger,
-            desktopHook: _desktopHook,
-            rawMouse: _rawMouse);
+            _virtualController,
+            _desktopHook,
+            _rawMouse);
         // The mapper starts with Pro features unlocked; they stay locked until the licence says
         // otherwise.
         _mapper.SetProUnlocked(false);
@@ -57,7 +58,8 @@ public partial class App
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The mapper goes first: it stops its loop, unhooks and releases what it holds.
+        // The mapper goes first: it stops its loop, unhooks, releases what it holds and unplugs
+        // the virtual pad.
         _mapper?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
