@@ -9,6 +9,7 @@ using ControllerMapper.Keyboard;
 using ControllerMapper.Licensing;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
+using ControllerMapper.Profiles;
 using ControllerMapper.Services.Logging;
 using ControllerMapper.VirtualController;
 
@@ -29,6 +30,8 @@ public partial class App
     private ControllerInputMapper? _mapper;
     private LicenseService? _license;
     private LicenseGate? _licenseGate;
+    private ProfileManager? _profileManager;
+    private MapperShortcutHandler? _shortcuts;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -58,6 +61,8 @@ public partial class App
         // before anything enables the mapper, then follows the licence and rechecks it.
         _license = new LicenseService(LicenseConfig.Default);
         _licenseGate = new LicenseGate(_license, _mapper);
+        _profileManager = new ProfileManager(_mapper, _logger);
+        _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -67,6 +72,8 @@ public partial class App
         // The mapper goes first: it stops its loop, unhooks, releases what it holds and unplugs
         // the virtual pad.
         _mapper?.Dispose();
+        _shortcuts?.Dispose();
+        _profileManager?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
         _readbackFilter?.Dispose();
