@@ -1,10 +1,7 @@
-using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using ControllerMapper.Input;
 using ControllerMapper.Localization;
 using ControllerMapper.Mapping;
-using ControllerMapper.UI.Services;
 using Microsoft.Win32;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
@@ -543,7 +540,7 @@ public sealed partial class MappingsViewModel
             for (int index = 0; index < ProfileStarterPresets.Count; index++)
             {
                 ProfileStarterPreset recipe = ProfileStarterPresets[index];
-                if (!state.TryGetValue(recipe.Name, out ProfileStarterLibraryState recipeState))
+                if (!state.TryGetValue(recipe.Name, out ProfileStarterLibraryState? recipeState))
                     continue;
 
                 ProfileStarterPresets[index] = recipe with
