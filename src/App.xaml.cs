@@ -8,6 +8,7 @@ using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
 using ControllerMapper.Input.Sdl3;
 using ControllerMapper.Input.XInput;
+using ControllerMapper.Profiles;
 using ControllerMapper.Services.Logging;
 using ControllerMapper.VirtualController;
 
@@ -26,6 +27,8 @@ public partial class App
     private ControllerInputMapper? _mapper;
     private ViGEmVirtualController? _virtualController;
     private VirtualPadReadbackFilter? _readbackFilter;
+    private ProfileManager? _profileManager;
+    private MapperShortcutHandler? _shortcuts;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -53,12 +56,16 @@ public partial class App
         // The mapper starts with Pro features unlocked; they stay locked until the licence says
         // otherwise.
         _mapper.SetProUnlocked(false);
+        _profileManager = new ProfileManager(_mapper, _logger);
+        _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
         // The mapper goes first: it stops its loop, unhooks and releases what it holds.
         _mapper?.Dispose();
+        _shortcuts?.Dispose();
+        _profileManager?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
         _readbackFilter?.Dispose();
