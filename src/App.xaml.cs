@@ -1,15 +1,22 @@
 using System.Windows;
 
+using ControllerMapper.FiveM;
+using ControllerMapper.Hotkeys;
 using ControllerMapper.Input;
 using ControllerMapper.Services;
 using ControllerMapper.Input.Desktop;
 using ControllerMapper.Keyboard;
+using ControllerMapper.Licensing;
 using ControllerMapper.Mapping;
 using ControllerMapper.Mouse;
 using ControllerMapper.Input.Sdl3;
 using ControllerMapper.Input.XInput;
 using ControllerMapper.Profiles;
 using ControllerMapper.Services.Logging;
+using ControllerMapper.Tray;
+using ControllerMapper.UI;
+using ControllerMapper.UI.Overlay;
+using ControllerMapper.UI.ViewModels;
 using ControllerMapper.VirtualController;
 
 namespace ControllerMapper;
@@ -29,6 +36,11 @@ public partial class App
     private VirtualPadReadbackFilter? _readbackFilter;
     private ProfileManager? _profileManager;
     private MapperShortcutHandler? _shortcuts;
+    private LicenseService? _license;
+    private LicenseProLock? _proLock;
+    private AutoActivationService? _autoActivation;
+    private GlobalHotkeyService? _hotkey;
+    private TrayService? _tray;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -46,23 +58,52 @@ public partial class App
         _hidHide.Reconcile();
         _desktopHook = new LowLevelDesktopInputHook(_logger);
         _rawMouse = new RawMouseInput(_logger);
+        _license = new LicenseService(LicenseConfig.Default);
         _mapper = new ControllerInputMapper(
             _controllerProvider,
             new SendInputKeyboardOutput(_logger),
             new SendInputMouseOutput(_logger),
             _logger,
+            _virtualController,
             desktopHook: _desktopHook,
             rawMouse: _rawMouse);
-        // The mapper starts with Pro features unlocked; they stay locked until the licence says
-        // otherwise.
-        _mapper.SetProUnlocked(false);
+        // The mapper starts with Pro features unlocked; the licence locks them at once, before a
+        // profile is applied, and follows its changes and rechecks from then on.
+        _proLock = new LicenseProLock(_license, _mapper);
         _profileManager = new ProfileManager(_mapper, _logger);
         _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
+        _autoActivation = new AutoActivationService(_profileManager, _mapper, _logger);
+        _hotkey = new GlobalHotkeyService(_logger);
+        _tray = new TrayService(_logger);
+
+        MainWindowViewModel viewModel = new(
+            _controllerProvider,
+            _mapper,
+            _profileManager,
+            _autoActivation,
+            _hotkey,
+            _tray,
+            _virtualController,
+            _hidHide,
+            _license);
+        MainWindow window = new(viewModel);
+        // The overlay is a window too: the app ends with the main window (ShutdownMode in App.xaml).
+        MainWindow = window;
+        _hotkey.Attach(window);
+        _tray.Attach(window);
+        window.Show();
+        new OverlayWindow(_mapper).Show();
+        _autoActivation.Start();
     }
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The mapper goes first: it stops its loop, unhooks and releases what it holds.
+        // The watchers stop first, so nothing switches profiles or the mapper while it all closes.
+        _proLock?.Dispose();
+        _autoActivation?.Dispose();
+        _hotkey?.Dispose();
+        _tray?.Dispose();
+        // Then the mapper: it stops its loop, unhooks and releases what it holds.
         _mapper?.Dispose();
         _shortcuts?.Dispose();
         _profileManager?.Dispose();

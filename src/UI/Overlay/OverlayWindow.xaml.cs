@@ -34,7 +34,6 @@ public partial class OverlayWindow
         _mapper.MappingsChanged += OnCrosshairChanged;
         _mapper.ProUnlockedChanged += OnCrosshairChanged;
         _mapper.RadialMenuChanged += OnRadialMenuChanged;
-        _mapper.ShortcutTriggered += OnShortcutTriggered;
         SourceInitialized += OnSourceInitialized;
         SizeChanged += (_, _) => Redraw();
         Closed += OnClosed;
@@ -54,19 +53,6 @@ public partial class OverlayWindow
     private void OnCrosshairChanged(object? sender, EventArgs e) => Dispatcher.BeginInvoke(DrawCrosshair);
 
     private void OnRadialMenuChanged(object? sender, EventArgs e) => Dispatcher.BeginInvoke(DrawRadial);
-
-    private void OnShortcutTriggered(object? sender, MapperShortcut shortcut)
-    {
-        if (shortcut != MapperShortcut.ToggleCrosshair)
-        {
-            return;
-        }
-
-        // The mapper's setting is flipped, so the change reaches the editor and the profile too;
-        // MappingsChanged then redraws.
-        var settings = _mapper.GetCrosshair();
-        _mapper.SetCrosshair(settings with { IsEnabled = !settings.IsEnabled });
-    }
 
     private void Redraw()
     {
@@ -94,7 +80,6 @@ public partial class OverlayWindow
         _mapper.MappingsChanged -= OnCrosshairChanged;
         _mapper.ProUnlockedChanged -= OnCrosshairChanged;
         _mapper.RadialMenuChanged -= OnRadialMenuChanged;
-        _mapper.ShortcutTriggered -= OnShortcutTriggered;
     }
 
     [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]

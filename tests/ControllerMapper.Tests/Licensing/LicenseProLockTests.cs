@@ -26,16 +26,18 @@ public sealed class LicenseProLockTests : IDisposable
     }
 
     [Fact]
-    public void WithoutALicenceTheMapperIsLockedAtOnce()
+    public void WithoutALicenceTheMapperIsLockedAtOnceAndNothingIsRechecked()
     {
         (IInputMapper mapper, BlockingCollection<bool> calls) = Mapper.Create();
+        LicenseService license = Service();
 
-        using LicenseProLock proLock = new(Service(), mapper);
+        using LicenseProLock proLock = new(license, mapper);
 
-        Assert.False(calls.Take());
-        // The recheck at start finds no key and leaves the mapper locked.
-        Assert.True(calls.TryTake(out bool again, TimeSpan.FromSeconds(5)));
-        Assert.False(again);
+        Assert.True(calls.TryTake(out bool atOnce));
+        Assert.False(atOnce);
+        Assert.False(calls.TryTake(out _, TimeSpan.FromMilliseconds(200)));
+        Assert.Equal(LicenseState.Free, license.Status.State);
+        Assert.Empty(_server.Requests);
     }
 
     [Fact]
@@ -54,7 +56,8 @@ public sealed class LicenseProLockTests : IDisposable
 
         using LicenseProLock proLock = new(Service(), mapper);
 
-        Assert.True(calls.Take());
+        Assert.True(calls.TryTake(out bool atOnce));
+        Assert.True(atOnce);
         // The Checking status in between does not touch the lock; the refusal locks it.
         Assert.True(calls.TryTake(out bool afterRecheck, TimeSpan.FromSeconds(5)));
         Assert.False(afterRecheck);
