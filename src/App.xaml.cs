@@ -103,7 +103,8 @@ public partial class App
         _autoActivation?.Dispose();
         _hotkey?.Dispose();
         _tray?.Dispose();
-        // Then the mapper: it stops its loop, unhooks and releases what it holds.
+        // Then the mapper: it stops its loop, unhooks, releases what it holds and unplugs the
+        // virtual pad.
         _mapper?.Dispose();
         _shortcuts?.Dispose();
         _profileManager?.Dispose();
