@@ -37,7 +37,7 @@ public partial class App
     private ProfileManager? _profileManager;
     private MapperShortcutHandler? _shortcuts;
     private LicenseService? _license;
-    private LicenseProLock? _proLock;
+    private LicenseGate? _licenseGate;
     private AutoActivationService? _autoActivation;
     private GlobalHotkeyService? _hotkey;
     private TrayService? _tray;
@@ -67,9 +67,9 @@ public partial class App
             _virtualController,
             desktopHook: _desktopHook,
             rawMouse: _rawMouse);
-        // The mapper starts with Pro features unlocked; the licence locks them at once, before a
-        // profile is applied, and follows its changes and rechecks from then on.
-        _proLock = new LicenseProLock(_license, _mapper);
+        // The mapper starts with Pro features unlocked: the gate sets the lock from the stored licence
+        // before anything enables the mapper, then follows the licence and rechecks it.
+        _licenseGate = new LicenseGate(_license, _mapper);
         _profileManager = new ProfileManager(_mapper, _logger);
         _shortcuts = new MapperShortcutHandler(_mapper, _profileManager, _logger);
         _autoActivation = new AutoActivationService(_profileManager, _mapper, _logger);
@@ -98,8 +98,9 @@ public partial class App
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // The watchers stop first, so nothing switches profiles or the mapper while it all closes.
-        _proLock?.Dispose();
+        // The watchers stop first, so nothing switches profiles or the mapper while it all closes;
+        // the licence gate before the mapper, so no recheck reaches a disposed mapper.
+        _licenseGate?.Dispose();
         _autoActivation?.Dispose();
         _hotkey?.Dispose();
         _tray?.Dispose();
