@@ -25,6 +25,7 @@ public sealed class ViewBindingTests
     [InlineData("ProfilesView.xaml", "ProfilesViewModel")]
     [InlineData("MappingsView.xaml", "MappingsViewModel")]
     [InlineData("ComingSoonView.xaml", "ComingSoonViewModel")]
+    [InlineData("../MainWindow.xaml", "MainWindowViewModel")]
     public void EveryBindingPathNamesAPublicPropertyOfItsViewModel(string view, string viewModel)
     {
         Type? root = App.GetType("ControllerMapper.UI.ViewModels." + viewModel);
