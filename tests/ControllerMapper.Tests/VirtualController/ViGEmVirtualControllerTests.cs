@@ -1,6 +1,10 @@
 using System.Diagnostics;
+using System.Windows.Input;
 
 using ControllerMapper.Input;
+using ControllerMapper.Keyboard;
+using ControllerMapper.Mapping;
+using ControllerMapper.Mouse;
 using ControllerMapper.Services.Logging;
 using ControllerMapper.VirtualController;
 using Nefarius.ViGEm.Client;
@@ -147,6 +151,26 @@ public sealed class ViGEmVirtualControllerTests
         lock (ignoredSlots) Assert.Null(ignoredSlots[^1]);
     }
 
+    [Fact]
+    public void TheMapperWithAPadOutputDrivesThePadAndGetsItsRumble()
+    {
+        FakeSource source = new();
+        using ViGEmVirtualController pad = new(new NullLogger());
+        using ControllerInputMapper mapper = source.MapperFor(pad);
+        mapper.SetMapping(ControllerButtons.A, MappingOutput.ForPadButton(ControllerButtons.B));
+        mapper.SetVirtualControllerType(VirtualControllerType.Xbox360);
+        source.State = ControllerSnapshot.Empty with { Buttons = ControllerButtons.A | ControllerButtons.Y, LeftTrigger = 1f };
+
+        WaitUntil(() => ViGEmBus.Plugged.OfType<Xbox360Controller>().SingleOrDefault()?.Report.GetValueOrDefault("B") == 1);
+        Xbox360Controller target = ViGEmBus.Plugged.OfType<Xbox360Controller>().Single();
+        Assert.Equal(0, target.Report["A"]);
+        Assert.Equal(1, target.Report["Y"]);
+        Assert.Equal(255, target.Report["LeftTrigger"]);
+
+        target.RaiseFeedback(255, 0);
+        Assert.Equal((FakeSource.Id, 1f, 0f), source.Rumble);
+    }
+
     internal static void WaitUntil(Func<bool> condition)
     {
         Stopwatch timer = Stopwatch.StartNew();
@@ -154,6 +178,76 @@ public sealed class ViGEmVirtualControllerTests
         {
             Assert.True(timer.Elapsed < TimeSpan.FromSeconds(5), "timed out");
             Thread.Sleep(10);
+        }
+    }
+
+    /// <summary>One physical pad fed by the test, with a keyboard and mouse that do nothing.</summary>
+    internal sealed class FakeSource : IControllerProvider, IControllerRumbleProvider, IKeyboardOutput, IMouseOutput
+    {
+        public static readonly Guid Id = Guid.NewGuid();
+
+        private readonly object _gate = new();
+        private ControllerSnapshot _state = ControllerSnapshot.Empty;
+
+        public (Guid, float, float)? Rumble;
+
+        public ControllerSnapshot State
+        {
+            get { lock (_gate) return _state; }
+            set { lock (_gate) _state = value; }
+        }
+
+        public event EventHandler<ControllerDevicesChangedEventArgs>? DevicesChanged { add { } remove { } }
+
+        /// <summary>A mapper reading this pad, switched on, joined to the given virtual pad.</summary>
+        public ControllerInputMapper MapperFor(IVirtualController pad)
+        {
+            ControllerInputMapper mapper = new(this, this, this, new NullLogger(), pad);
+            mapper.SetController(Id);
+            mapper.SetEnabled(true);
+            return mapper;
+        }
+
+        public IReadOnlyList<ControllerDevice> GetConnectedControllers() => [];
+
+        public bool TryGetState(Guid controllerId, out ControllerSnapshot snapshot)
+        {
+            snapshot = State;
+            return true;
+        }
+
+        public bool TrySetRumble(Guid controllerId, float lowFrequency, float highFrequency)
+        {
+            Rumble = (controllerId, lowFrequency, highFrequency);
+            return true;
+        }
+
+        public void KeyDown(Key key)
+        {
+        }
+
+        public void KeyUp(Key key)
+        {
+        }
+
+        public void ButtonDown(Mouse.MouseButton button)
+        {
+        }
+
+        public void ButtonUp(Mouse.MouseButton button)
+        {
+        }
+
+        public void Wheel(int delta)
+        {
+        }
+
+        public void MoveRelative(int dx, int dy)
+        {
+        }
+
+        public void ReleaseAll()
+        {
         }
     }
 
