@@ -55,7 +55,6 @@ public partial class App
         _readbackFilter = new VirtualPadReadbackFilter(_virtualController, xInput.SetIgnoredSlot, sdl.SetVirtualDeviceFilter);
         _controllerProvider.Start();
         _hidHide = new HidHideService();
-        _hidHide.Reconcile();
         _desktopHook = new LowLevelDesktopInputHook(_logger);
         _rawMouse = new RawMouseInput(_logger);
         _license = new LicenseService(LicenseConfig.Default);
@@ -104,11 +103,11 @@ public partial class App
         _autoActivation?.Dispose();
         _hotkey?.Dispose();
         _tray?.Dispose();
-        // Then the mapper: it stops its loop, unhooks, releases what it holds and unplugs the
-        // virtual pad.
-        _mapper?.Dispose();
+        // Then the shortcuts and the profiles, so nothing switches a disposed mapper; then the mapper:
+        // it stops its loop, unhooks, releases what it holds and unplugs the virtual pad.
         _shortcuts?.Dispose();
         _profileManager?.Dispose();
+        _mapper?.Dispose();
         _desktopHook?.Dispose();
         _rawMouse?.Dispose();
         _readbackFilter?.Dispose();

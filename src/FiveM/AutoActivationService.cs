@@ -239,10 +239,7 @@ public sealed class AutoActivationService : IAutoActivationService, IDisposable
             var processName = _foregroundProcessName;
             _activeRule = processName is null
                 ? null
-                : _rules.FirstOrDefault(rule => string.Equals(
-                    AutoActivationTarget.DisplayName(rule.ProcessName),
-                    AutoActivationTarget.DisplayName(processName),
-                    StringComparison.OrdinalIgnoreCase));
+                : _rules.FirstOrDefault(rule => string.Equals(rule.ProcessName, processName, StringComparison.OrdinalIgnoreCase));
 
             if (!_isEnabled || _activeRule is null)
             {

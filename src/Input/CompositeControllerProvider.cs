@@ -1,7 +1,3 @@
-using ControllerMapper.Input.Sdl3;
-using ControllerMapper.Input.XInput;
-using ControllerMapper.Services.Logging;
-
 namespace ControllerMapper.Input;
 
 /// <summary>
@@ -13,11 +9,6 @@ public sealed class CompositeControllerProvider : IControllerProvider, IControll
 {
     private readonly IReadOnlyList<IControllerReader> _readers;
     private bool _disposed;
-
-    public CompositeControllerProvider(IAppLogger logger)
-        : this(new XInputControllerProvider(logger), new Sdl3ControllerProvider(logger))
-    {
-    }
 
     internal CompositeControllerProvider(params IControllerReader[] readers)
     {

@@ -23,6 +23,9 @@ namespace ControllerMapper.Licensing;
 /// </remarks>
 public sealed class LicenseService
 {
+    /// <summary>How far a check may be dated after this machine's clock, for clocks that run apart.</summary>
+    private static readonly TimeSpan ClockDrift = TimeSpan.FromMinutes(10);
+
     private static readonly JsonSerializerOptions StoreOptions = new()
     {
         WriteIndented = true,
@@ -94,7 +97,7 @@ public sealed class LicenseService
             return FromStore(LicenseProblem.None);
         }
 
-        LicenseStatus current = FromStore(LicenseProblem.None);
+        LicenseStatus current = FromStore(result.Unreachable ? LicenseProblem.Unreachable : LicenseProblem.None);
         return current.IsPro
             ? current
             : current with { State = StateFor(problem), Problem = problem, ServerMessage = result.Unreachable ? null : result.Error };
@@ -198,9 +201,11 @@ public sealed class LicenseService
         if (stored.Token is not null)
         {
             problem = Verify(stored.Token, stored.InstanceId, out lastChecked);
-            if (problem == LicenseProblem.None && lastChecked + Config.OfflineGrace <= _clock.GetUtcNow())
+            DateTimeOffset now = _clock.GetUtcNow();
+            // The last verified check is older than the offline grace, or dated after now by more than
+            // clock drift: a clock set back does not stretch the grace.
+            if (problem == LicenseProblem.None && (lastChecked + Config.OfflineGrace <= now || lastChecked > now + ClockDrift))
             {
-                // The last verified check is older than the offline grace.
                 problem = LicenseProblem.Unreachable;
             }
         }

@@ -45,7 +45,7 @@ public sealed partial class XInputControllerProvider : IControllerReader
             return;
         }
 
-        ControllerDevice[]? changedDevices = null;
+        IReadOnlyList<ControllerDevice>? changedDevices = null;
         lock (_syncRoot)
         {
             _releasingSlots.ExceptWith(releasing);
@@ -59,10 +59,7 @@ public sealed partial class XInputControllerProvider : IControllerReader
 
             if (changed && forceScan && !_disposed)
             {
-                changedDevices = Enumerable.Range(0, ControllerCount)
-                    .Where(slot => _connected[slot])
-                    .Select(CreateDevice)
-                    .ToArray();
+                changedDevices = GetConnectedControllers();
             }
         }
 

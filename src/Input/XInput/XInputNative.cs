@@ -14,9 +14,6 @@ internal static class XInputNative
     /// <summary>ERROR_SUCCESS.</summary>
     public const uint Success = 0;
 
-    /// <summary>ERROR_DEVICE_NOT_CONNECTED: the slot holds no pad.</summary>
-    public const uint DeviceNotConnected = 1167;
-
     [Flags]
     public enum XInputButtons : ushort
     {
@@ -75,6 +72,9 @@ internal static class XInputNative
     {
         public uint PacketNumber;
         public XInputGamepad Gamepad;
+
+        /// <summary>GetStateEx writes four bytes more than XINPUT_STATE; GetState leaves them alone.</summary>
+        public uint Reserved;
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -62,7 +62,7 @@ public sealed class AutoActivationServiceTests : IDisposable
     {
         AutoActivationService service = NewService();
         GameProfileRule racer = service.AddRule("Racer", "racing");
-        service.AddRule(@"D:\FiveM\FiveM.exe", "RP");
+        service.AddRule(@"D:\Games\Rally.exe", "RP");
 
         service.UpdateForeground("RACER");
         Assert.Equal("Default", _activeProfile);
@@ -72,8 +72,7 @@ public sealed class AutoActivationServiceTests : IDisposable
         Assert.Equal(racer, service.ActiveRule);
         Assert.Equal("RACER", service.ForegroundProcessName);
 
-        // FiveM runs the game in a process named after its build.
-        service.UpdateForeground("FiveM_b3095_GTAProcess");
+        service.UpdateForeground("Rally");
         Assert.Equal("RP", _activeProfile);
     }
 

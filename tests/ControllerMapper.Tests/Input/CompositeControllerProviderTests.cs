@@ -1,4 +1,6 @@
 using ControllerMapper.Input;
+using ControllerMapper.Input.Sdl3;
+using ControllerMapper.Input.XInput;
 using ControllerMapper.Localization;
 using ControllerMapper.Services.Logging;
 
@@ -11,7 +13,7 @@ public sealed class CompositeControllerProviderTests
     {
         // No xinput1_4.dll and no SDL3.dll on this machine: the app must carry on with no pad.
         RecordingLogger logger = new();
-        CompositeControllerProvider provider = new(logger);
+        CompositeControllerProvider provider = new(new XInputControllerProvider(logger), new Sdl3ControllerProvider(logger));
         int statusChanges = 0;
         provider.BackendStatusChanged += (_, _) => statusChanges++;
 

@@ -108,6 +108,10 @@ public sealed class LicenseServiceTests : IDisposable
         _clock.Now = _clock.Now.AddDays(1);
         LicenseStatus ended = await Service(unreachable).RefreshAsync();
         Assert.Equal((LicenseState.Free, LicenseProblem.Unreachable, false), (ended.State, ended.Problem, ended.IsPro));
+
+        _clock.Now = _clock.Now.AddDays(-8);
+        LicenseStatus setBack = await Service(unreachable).RefreshAsync();
+        Assert.False(setBack.IsPro);
     }
 
     [Fact]

@@ -6,6 +6,9 @@ using ControllerMapper.Localization;
 
 namespace ControllerMapper.Tests.Localization;
 
+/// <summary>A language change refreshes every live view model, so these run apart from the other tests.</summary>
+[CollectionDefinition(nameof(LocalizerTests), DisableParallelization = true)]
+[Collection(nameof(LocalizerTests))]
 public sealed class LocalizerTests
 {
     [Fact]
