@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.Windows.Threading;
 
 using ControllerMapper.Core.Mvvm;
 using ControllerMapper.Localization;

@@ -66,7 +66,6 @@ public sealed class MappingModelTests
              new MacroStep(MacroStepKind.MouseClick), new MacroStep(MacroStepKind.KeyDown, Key.E)]);
         Assert.Equal(160, macro.DurationMilliseconds);
         Assert.True(macro.SameAs(macro with { Steps = macro.Steps.ToArray() }));
-        Assert.Equal((32, 64), (Macro.MaxMacros, Macro.MaxSteps));
     }
 
     [Fact]

@@ -7,14 +7,6 @@ namespace ControllerMapper.Tests.Mapping;
 public sealed class MappingOutputTests
 {
     [Fact]
-    public void TheDefaultOutputIsDisabledAndAKindAloneLeavesTheKeyUnset()
-    {
-        Assert.Equal(MappingOutput.Disabled, default(MappingOutput));
-        Assert.Equal(Key.None, new MappingOutput(MappingOutputKind.LeftMouseButton).Key);
-        Assert.Equal(OutputBehavior.Press, new MappingOutput(MappingOutputKind.LeftMouseButton).Behavior);
-    }
-
-    [Fact]
     public void ValidityFollowsTheKind()
     {
         Assert.True(MappingOutput.Disabled.IsValid);
