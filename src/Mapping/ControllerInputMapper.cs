@@ -82,6 +82,12 @@ namespace ControllerMapper.Mapping
         private Guid? _toggledLayerId;
         private Guid? _activeLayerId;
         private readonly Dictionary<ControllerButtons, MappingOutput> _heldButtonOutputs = new();
+        /// <summary>
+        /// Sources holding a shortcut output. A reset moves them to the latched set, so the re-press
+        /// on the next poll of a source still held does not fire its shortcut again.
+        /// </summary>
+        private readonly HashSet<object> _heldShortcutSources = new();
+        private readonly HashSet<object> _latchedShortcutSources = new();
         private VirtualControllerType _virtualControllerType;
         private ControllerButtons _padOutputButtons;
         private PadAxis _padOutputAxes;
@@ -1124,8 +1130,9 @@ namespace ControllerMapper.Mapping
                     UpdateMouseStickLocked(Stopwatch.GetTimestamp(), rawX, rawY);
                     SubmitVirtualPadLocked(reactive, reservedInputs);
                     // Stored last so that every edge check in this tick compares against the
-                    // previous poll.
+                    // previous poll. A latched source not pressed again in this tick was let go.
                     _lastSnapshot = snapshot;
+                    _latchedShortcutSources.Clear();
                 }
             }
             catch (Exception exception)
@@ -1539,6 +1546,12 @@ namespace ControllerMapper.Mapping
                 return;
             }
 
+            // A shortcut fires once per physical press, so the re-press after a reset is held silently.
+            if (output.Kind.IsShortcut() && _heldShortcutSources.Add(source) && _latchedShortcutSources.Remove(source))
+            {
+                return;
+            }
+
             var behavior = BehaviorOfLocked(output);
             if (output.Kind == MappingOutputKind.Macro)
             {
@@ -1586,6 +1599,7 @@ namespace ControllerMapper.Mapping
         /// </summary>
         private void EndBindingLocked(object source, MappingOutput output)
         {
+            _heldShortcutSources.Remove(source);
             if (!IsRunnableLocked(output))
             {
                 return;
@@ -2576,6 +2590,8 @@ namespace ControllerMapper.Mapping
             _toggledOutputs.Clear();
             _macroRuns.Clear();
             _heldButtonOutputs.Clear();
+            _latchedShortcutSources.UnionWith(_heldShortcutSources);
+            _heldShortcutSources.Clear();
             _heldLayerIds.Clear();
             UpdateActiveLayerLocked();
             // The virtual pad is sent a neutral state immediately, so buttons and axes do not hang

@@ -162,14 +162,21 @@ public sealed class ProfileManagerTests : IDisposable
         mapper.SetMapping(ControllerButtons.B, new MappingOutput(MappingOutputKind.PreviousProfile, Key.None));
         mapper.SetMapping(ControllerButtons.X, new MappingOutput(MappingOutputKind.ToggleCrosshair, Key.None));
         manager.DuplicateProfile("Default", "P2");
+        mapper.SetMapping(ControllerButtons.Y, Space);
         manager.DuplicateProfile("Default", "P3");
+        mapper.SetMapping(ControllerButtons.Y, new MappingOutput(MappingOutputKind.Keyboard, Key.Enter));
         mapper.SetController(_pad.Id);
         mapper.SetEnabled(true);
+        var steps = 0;
+        manager.ActiveProfileChanged += (_, _) => Interlocked.Increment(ref steps);
 
+        // Each press is held for many polls across the switch it causes, and steps once.
         Press(ControllerButtons.A, () => manager.ActiveProfileName == "Default");
+        Press(ControllerButtons.A, () => manager.ActiveProfileName == "P2");
+        Press(ControllerButtons.B, () => manager.ActiveProfileName == "Default");
         Press(ControllerButtons.B, () => manager.ActiveProfileName == "P3");
-        Press(ControllerButtons.B, () => manager.ActiveProfileName == "P2");
         Press(ControllerButtons.X, () => mapper.GetCrosshair().IsEnabled);
+        Assert.Equal(4, steps);
     }
 
     private void Press(ControllerButtons button, Func<bool> done)
@@ -181,6 +188,7 @@ public sealed class ProfileManagerTests : IDisposable
             Thread.Sleep(5);
         }
 
+        Thread.Sleep(150);
         _pad.Buttons = ControllerButtons.None;
         Assert.True(done());
         Thread.Sleep(30);
