@@ -33,6 +33,16 @@ public partial class AutoActivationView
             return;
         }
 
+        // Cancelling the dialog adds nothing.
+        if (PickExecutable() is { } path)
+        {
+            vm.AddGameFromExecutable(path);
+        }
+    }
+
+    /// <summary>Asks for a game's .exe; also used by ProfilesView. Null when the dialog is cancelled.</summary>
+    internal static string? PickExecutable()
+    {
         var dlg = new OpenFileDialog
         {
             Title = Localizer.T("Settings.PickExeTitle"),
@@ -40,11 +50,7 @@ public partial class AutoActivationView
             CheckFileExists = true,
             Multiselect = false
         };
-        // ShowDialog returns a nullable bool; only true means a file was picked, so cancel adds
-        // nothing.
-        if (dlg.ShowDialog() == true)
-        {
-            vm.AddGameFromExecutable(dlg.FileName);
-        }
+        // ShowDialog returns a nullable bool; only true means a file was picked.
+        return dlg.ShowDialog() == true ? dlg.FileName : null;
     }
 }

@@ -1,7 +1,5 @@
 using System.Windows;
-using ControllerMapper.Localization;
 using ControllerMapper.UI.ViewModels;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace ControllerMapper.UI.Views;
 
@@ -18,22 +16,10 @@ public partial class ProfilesView
 
     private void OnLinkGameClick(object sender, RoutedEventArgs e)
     {
-        if (DataContext is not ProfilesViewModel vm)
-        {
-            return;
-        }
-
-        var dlg = new OpenFileDialog
-        {
-            Title = Localizer.T("Settings.PickExeTitle"),
-            Filter = Localizer.T("Settings.ExeFilter"),
-            CheckFileExists = true,
-            Multiselect = false
-        };
         // Cancelling the dialog links nothing.
-        if (dlg.ShowDialog() == true)
+        if (DataContext is ProfilesViewModel vm && AutoActivationView.PickExecutable() is { } path)
         {
-            vm.LinkGameToSelectedProfile(dlg.FileName);
+            vm.LinkGameToSelectedProfile(path);
         }
     }
 }
