@@ -84,7 +84,8 @@ namespace ControllerMapper.Mapping
         private readonly Dictionary<ControllerButtons, MappingOutput> _heldButtonOutputs = new();
         /// <summary>
         /// Sources holding a shortcut output. A reset moves them to the latched set, so the re-press
-        /// on the next poll of a source still held does not fire its shortcut again.
+        /// of a source still held does not fire its shortcut again: a pad source's on the next poll,
+        /// a key's on its auto-repeat and a gesture's when its hold threshold is reached again.
         /// </summary>
         private readonly HashSet<object> _heldShortcutSources = new();
         private readonly HashSet<object> _latchedShortcutSources = new();
@@ -774,6 +775,8 @@ namespace ControllerMapper.Mapping
                 ReleaseAllLocked();
                 _lastSnapshot = ControllerSnapshot.Empty;
                 _heldComboKeys.Clear();
+                // The hook may miss a latched key's key-up across this change.
+                _latchedShortcutSources.RemoveWhere(source => source is DesktopInput);
                 // Tells the hook thread to drop its own combo state on its next event.
                 _resetHookState = true;
                 UpdateDesktopHookLocked();
@@ -801,6 +804,8 @@ namespace ControllerMapper.Mapping
                 // bindings in the new state.
                 _desktopEvents.Clear();
                 _heldComboKeys.Clear();
+                // The hook may miss a latched key's key-up across this change.
+                _latchedShortcutSources.RemoveWhere(source => source is DesktopInput);
                 _resetHookState = true;
                 // Published for the hook thread, which reads it without the lock.
                 _desktopActive = enabled;
@@ -1130,9 +1135,15 @@ namespace ControllerMapper.Mapping
                     UpdateMouseStickLocked(Stopwatch.GetTimestamp(), rawX, rawY);
                     SubmitVirtualPadLocked(reactive, reservedInputs);
                     // Stored last so that every edge check in this tick compares against the
-                    // previous poll. A latched source not pressed again in this tick was let go.
+                    // previous poll. A latched pad source not pressed again in this tick was let
+                    // go; a key stays latched until its key-up, a gesture until its button is up.
                     _lastSnapshot = snapshot;
-                    _latchedShortcutSources.Clear();
+                    _latchedShortcutSources.RemoveWhere(source => source switch
+                    {
+                        DesktopInput input => !_keyboardMouseByInput.ContainsKey(input),
+                        ButtonGestureMapping gesture => !snapshot.IsPressed(gesture.Input) || !_buttonGestureMappings.Contains(gesture),
+                        _ => true
+                    });
                 }
             }
             catch (Exception exception)
@@ -1318,6 +1329,12 @@ namespace ControllerMapper.Mapping
                     {
                         _heldComboKeys.Remove(input);
                     }
+                }
+
+                // A key-up or a wheel notch ends the physical press that a latch stands for.
+                if (input.IsWheel || !isDown)
+                {
+                    _latchedShortcutSources.Remove(input);
                 }
 
                 if (swallowed)
@@ -2248,10 +2265,15 @@ namespace ControllerMapper.Mapping
                             break;
                         case ButtonGestureEventKind.HoldStarted:
                             // Hold outputs stay down until the interpreter reports the release.
-                            // Tap and double tap send timed pulses instead.
-                            PressOutputLocked(gesture.HoldOutput);
+                            // Tap and double tap send timed pulses instead. A shortcut hold is
+                            // latched across a reset as in StartBindingLocked.
+                            if (!(gesture.HoldOutput.Kind.IsShortcut() && _heldShortcutSources.Add(gesture) && _latchedShortcutSources.Remove(gesture)))
+                            {
+                                PressOutputLocked(gesture.HoldOutput);
+                            }
                             break;
                         case ButtonGestureEventKind.HoldReleased:
+                            _heldShortcutSources.Remove(gesture);
                             ReleaseOutputLocked(gesture.HoldOutput);
                             break;
                         case ButtonGestureEventKind.DoubleTap:

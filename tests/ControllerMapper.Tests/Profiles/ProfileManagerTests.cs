@@ -161,6 +161,10 @@ public sealed class ProfileManagerTests : IDisposable
         mapper.SetMapping(ControllerButtons.A, new MappingOutput(MappingOutputKind.NextProfile, Key.None));
         mapper.SetMapping(ControllerButtons.B, new MappingOutput(MappingOutputKind.PreviousProfile, Key.None));
         mapper.SetMapping(ControllerButtons.X, new MappingOutput(MappingOutputKind.ToggleCrosshair, Key.None));
+        var f5 = DesktopInput.ForKey(Key.F5);
+        mapper.SetKeyboardMouseMappings([new KeyboardMouseMapping(Guid.NewGuid(), f5, new MappingOutput(MappingOutputKind.NextProfile), KeepOriginal: false)]);
+        mapper.SetAdvancedMappings([], [], [new ButtonGestureMapping(Guid.NewGuid(), ControllerButtons.Menu, MappingOutput.Disabled,
+            new MappingOutput(MappingOutputKind.NextProfile), MappingOutput.Disabled, HoldThresholdMilliseconds: 150)]);
         manager.DuplicateProfile("Default", "P2");
         mapper.SetMapping(ControllerButtons.Y, Space);
         manager.DuplicateProfile("Default", "P3");
@@ -170,33 +174,44 @@ public sealed class ProfileManagerTests : IDisposable
         var steps = 0;
         manager.ActiveProfileChanged += (_, _) => Interlocked.Increment(ref steps);
 
-        // Each press is held for many polls across the switch it causes, and steps once.
+        // Each press is held for many polls across the switch it causes, and steps once: a key
+        // through its repeated key-downs too, and a gesture past twice its hold threshold.
         Press(ControllerButtons.A, () => manager.ActiveProfileName == "Default");
         Press(ControllerButtons.A, () => manager.ActiveProfileName == "P2");
         Press(ControllerButtons.B, () => manager.ActiveProfileName == "Default");
         Press(ControllerButtons.B, () => manager.ActiveProfileName == "P3");
         Press(ControllerButtons.X, () => mapper.GetCrosshair().IsEnabled);
-        Assert.Equal(4, steps);
+        Hold(isDown => _pad.Handler!(f5, isDown), () => manager.ActiveProfileName == "Default");
+        Press(ControllerButtons.Menu, () => manager.ActiveProfileName == "P2");
+        Assert.Equal(6, steps);
     }
 
-    private void Press(ControllerButtons button, Func<bool> done)
+    private void Press(ControllerButtons button, Func<bool> done) =>
+        Hold(isDown => _pad.Buttons = isDown ? button : ControllerButtons.None, done);
+
+    /// <summary>Sends the down state every 10 ms, as a key's auto-repeat does, until done and 300 ms on.</summary>
+    private static void Hold(Action<bool> down, Func<bool> done)
     {
-        _pad.Buttons = button;
         var clock = Stopwatch.StartNew();
         while (!done() && clock.ElapsedMilliseconds < 2000)
         {
-            Thread.Sleep(5);
+            down(true);
+            Thread.Sleep(10);
         }
 
-        Thread.Sleep(150);
-        _pad.Buttons = ControllerButtons.None;
+        for (clock.Restart(); clock.ElapsedMilliseconds < 300; Thread.Sleep(10))
+        {
+            down(true);
+        }
+
+        down(false);
         Assert.True(done());
         Thread.Sleep(30);
     }
 
     private ControllerInputMapper NewMapper()
     {
-        var mapper = new ControllerInputMapper(_pad, _pad, _pad, _pad);
+        var mapper = new ControllerInputMapper(_pad, _pad, _pad, _pad, desktopHook: _pad);
         _mappers.Add(mapper);
         return mapper;
     }
@@ -216,8 +231,8 @@ public sealed class ProfileManagerTests : IDisposable
         },
         new JsonSerializerOptions { IgnoreReadOnlyProperties = true });
 
-    /// <summary>One pad whose pressed buttons the test sets, and outputs and a log that do nothing.</summary>
-    private sealed class Pad : IControllerProvider, IKeyboardOutput, IMouseOutput, IAppLogger
+    /// <summary>One pad whose pressed buttons the test sets, a desktop hook it calls, and outputs and a log that do nothing.</summary>
+    private sealed class Pad : IControllerProvider, IKeyboardOutput, IMouseOutput, IAppLogger, IDesktopInputHook
     {
         public Guid Id { get; } = Guid.NewGuid();
 
@@ -250,5 +265,11 @@ public sealed class ProfileManagerTests : IDisposable
         public void Information(string message) { }
 
         public void Error(string message, Exception exception) { }
+
+        public Func<DesktopInput, bool, bool>? Handler { get; set; }
+
+        public bool LockCursor { get; set; }
+
+        public void Configure(bool keyboard, bool mouse) { }
     }
 }
