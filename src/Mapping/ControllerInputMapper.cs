@@ -1138,12 +1138,17 @@ namespace ControllerMapper.Mapping
                     // previous poll. A latched pad source not pressed again in this tick was let
                     // go; a key stays latched until its key-up, a gesture until its button is up.
                     _lastSnapshot = snapshot;
-                    _latchedShortcutSources.RemoveWhere(source => source switch
+                    // Guarded and reading the field, not the local, so a poll with nothing latched
+                    // allocates no closure.
+                    if (_latchedShortcutSources.Count > 0)
                     {
-                        DesktopInput input => !_keyboardMouseByInput.ContainsKey(input),
-                        ButtonGestureMapping gesture => !snapshot.IsPressed(gesture.Input) || !_buttonGestureMappings.Contains(gesture),
-                        _ => true
-                    });
+                        _latchedShortcutSources.RemoveWhere(source => source switch
+                        {
+                            DesktopInput input => !_keyboardMouseByInput.ContainsKey(input),
+                            ButtonGestureMapping gesture => !_lastSnapshot.IsPressed(gesture.Input) || !_buttonGestureMappings.Contains(gesture),
+                            _ => true
+                        });
+                    }
                 }
             }
             catch (Exception exception)
