@@ -2261,7 +2261,9 @@ namespace ControllerMapper.Mapping
                     continue;
                 }
 
-                foreach (var eventKind in interpreter.Update(snapshot.IsPressed(gesture.Input), nowMilliseconds))
+                // A shortcut hold is latched across the reset its switch causes, and the rest of
+                // that press reads as released: no tap, double tap or second hold.
+                foreach (var eventKind in interpreter.Update(snapshot.IsPressed(gesture.Input) && !_latchedShortcutSources.Contains(gesture), nowMilliseconds))
                 {
                     switch (eventKind)
                     {
@@ -2270,12 +2272,13 @@ namespace ControllerMapper.Mapping
                             break;
                         case ButtonGestureEventKind.HoldStarted:
                             // Hold outputs stay down until the interpreter reports the release.
-                            // Tap and double tap send timed pulses instead. A shortcut hold is
-                            // latched across a reset as in StartBindingLocked.
-                            if (!(gesture.HoldOutput.Kind.IsShortcut() && _heldShortcutSources.Add(gesture) && _latchedShortcutSources.Remove(gesture)))
+                            // Tap and double tap send timed pulses instead.
+                            if (gesture.HoldOutput.Kind.IsShortcut())
                             {
-                                PressOutputLocked(gesture.HoldOutput);
+                                _heldShortcutSources.Add(gesture);
                             }
+
+                            PressOutputLocked(gesture.HoldOutput);
                             break;
                         case ButtonGestureEventKind.HoldReleased:
                             _heldShortcutSources.Remove(gesture);

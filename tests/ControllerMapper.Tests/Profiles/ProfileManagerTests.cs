@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
@@ -163,7 +164,7 @@ public sealed class ProfileManagerTests : IDisposable
         mapper.SetMapping(ControllerButtons.X, new MappingOutput(MappingOutputKind.ToggleCrosshair, Key.None));
         var f5 = DesktopInput.ForKey(Key.F5);
         mapper.SetKeyboardMouseMappings([new KeyboardMouseMapping(Guid.NewGuid(), f5, new MappingOutput(MappingOutputKind.NextProfile), KeepOriginal: false)]);
-        mapper.SetAdvancedMappings([], [], [new ButtonGestureMapping(Guid.NewGuid(), ControllerButtons.Menu, MappingOutput.Disabled,
+        mapper.SetAdvancedMappings([], [], [new ButtonGestureMapping(Guid.NewGuid(), ControllerButtons.Menu, new MappingOutput(MappingOutputKind.Keyboard, Key.Tab),
             new MappingOutput(MappingOutputKind.NextProfile), MappingOutput.Disabled, HoldThresholdMilliseconds: 150)]);
         manager.DuplicateProfile("Default", "P2");
         mapper.SetMapping(ControllerButtons.Y, Space);
@@ -175,7 +176,8 @@ public sealed class ProfileManagerTests : IDisposable
         manager.ActiveProfileChanged += (_, _) => Interlocked.Increment(ref steps);
 
         // Each press is held for many polls across the switch it causes, and steps once: a key
-        // through its repeated key-downs too, and a gesture past twice its hold threshold.
+        // through its repeated key-downs too, and a gesture past twice its hold threshold, or let
+        // go before it comes round again, with no tap.
         Press(ControllerButtons.A, () => manager.ActiveProfileName == "Default");
         Press(ControllerButtons.A, () => manager.ActiveProfileName == "P2");
         Press(ControllerButtons.B, () => manager.ActiveProfileName == "Default");
@@ -183,14 +185,16 @@ public sealed class ProfileManagerTests : IDisposable
         Press(ControllerButtons.X, () => mapper.GetCrosshair().IsEnabled);
         Hold(isDown => _pad.Handler!(f5, isDown), () => manager.ActiveProfileName == "Default");
         Press(ControllerButtons.Menu, () => manager.ActiveProfileName == "P2");
-        Assert.Equal(6, steps);
+        Press(ControllerButtons.Menu, () => manager.ActiveProfileName == "P3", heldOnMilliseconds: 50);
+        Assert.Equal(7, steps);
+        Assert.Empty(_pad.KeysDown);
     }
 
-    private void Press(ControllerButtons button, Func<bool> done) =>
-        Hold(isDown => _pad.Buttons = isDown ? button : ControllerButtons.None, done);
+    private void Press(ControllerButtons button, Func<bool> done, int heldOnMilliseconds = 300) =>
+        Hold(isDown => _pad.Buttons = isDown ? button : ControllerButtons.None, done, heldOnMilliseconds);
 
-    /// <summary>Sends the down state every 10 ms, as a key's auto-repeat does, until done and 300 ms on.</summary>
-    private static void Hold(Action<bool> down, Func<bool> done)
+    /// <summary>Sends the down state every 10 ms, as a key's auto-repeat does, until done and held on after.</summary>
+    private static void Hold(Action<bool> down, Func<bool> done, int heldOnMilliseconds = 300)
     {
         var clock = Stopwatch.StartNew();
         while (!done() && clock.ElapsedMilliseconds < 2000)
@@ -199,7 +203,7 @@ public sealed class ProfileManagerTests : IDisposable
             Thread.Sleep(10);
         }
 
-        for (clock.Restart(); clock.ElapsedMilliseconds < 300; Thread.Sleep(10))
+        for (clock.Restart(); clock.ElapsedMilliseconds < heldOnMilliseconds; Thread.Sleep(10))
         {
             down(true);
         }
@@ -231,7 +235,7 @@ public sealed class ProfileManagerTests : IDisposable
         },
         new JsonSerializerOptions { IgnoreReadOnlyProperties = true });
 
-    /// <summary>One pad whose pressed buttons the test sets, a desktop hook it calls, and outputs and a log that do nothing.</summary>
+    /// <summary>One pad whose pressed buttons the test sets, a desktop hook it calls, a keyboard that records its key-downs, and outputs and a log that do nothing.</summary>
     private sealed class Pad : IControllerProvider, IKeyboardOutput, IMouseOutput, IAppLogger, IDesktopInputHook
     {
         public Guid Id { get; } = Guid.NewGuid();
@@ -248,7 +252,9 @@ public sealed class ProfileManagerTests : IDisposable
             return controllerId == Id;
         }
 
-        public void KeyDown(Key key) { }
+        public readonly ConcurrentQueue<Key> KeysDown = new();
+
+        public void KeyDown(Key key) => KeysDown.Enqueue(key);
 
         public void KeyUp(Key key) { }
 
