@@ -85,7 +85,7 @@ namespace ControllerMapper.Mapping
         /// <summary>
         /// Sources holding a shortcut output. A reset moves them to the latched set, so the re-press
         /// of a source still held does not fire its shortcut again: a pad source's on the next poll,
-        /// a key's on its auto-repeat and a gesture's when its hold threshold is reached again.
+        /// a key's on its auto-repeat, and the rest of a gesture's press reads as released.
         /// </summary>
         private readonly HashSet<object> _heldShortcutSources = new();
         private readonly HashSet<object> _latchedShortcutSources = new();
