@@ -2082,12 +2082,12 @@ namespace ControllerMapper.Mapping
             var (rightX, rightY) = (padAxes & (PadAxis.RightStickUp | PadAxis.RightStickDown | PadAxis.RightStickLeft | PadAxis.RightStickRight)) != 0
                 ? PadAxes.Stick(padAxes, PadAxis.RightStickUp, PadAxis.RightStickDown, PadAxis.RightStickLeft, PadAxis.RightStickRight)
                 : sendRightStick ? (snapshot.RightStickX, snapshot.RightStickY) : (0f, 0f);
-            // The mouse-stick virtual target overrides whichever stick it claims.
-            if (_mouseStickMapping.Target == MouseStickTarget.LeftStick && (padAxes & (PadAxis.LeftStickUp | PadAxis.LeftStickDown | PadAxis.LeftStickLeft | PadAxis.LeftStickRight)) == 0)
+            // With Pro, the mouse-stick virtual target overrides whichever stick it claims.
+            if (_proUnlocked && _mouseStickMapping.Target == MouseStickTarget.LeftStick && (padAxes & (PadAxis.LeftStickUp | PadAxis.LeftStickDown | PadAxis.LeftStickLeft | PadAxis.LeftStickRight)) == 0)
             {
                 (leftX, leftY) = (_mouseStickX, _mouseStickY);
             }
-            else if (_mouseStickMapping.Target == MouseStickTarget.RightStick && (padAxes & (PadAxis.RightStickUp | PadAxis.RightStickDown | PadAxis.RightStickLeft | PadAxis.RightStickRight)) == 0)
+            else if (_proUnlocked && _mouseStickMapping.Target == MouseStickTarget.RightStick && (padAxes & (PadAxis.RightStickUp | PadAxis.RightStickDown | PadAxis.RightStickLeft | PadAxis.RightStickRight)) == 0)
             {
                 (rightX, rightY) = (_mouseStickX, _mouseStickY);
             }

@@ -341,6 +341,11 @@ public sealed class ControllerInputMapperTests
         {
             rig.WaitTicks(30);
             Assert.Equal((0f, 0f), rig.Mapper.GetMouseStickPosition());
+            // The locked mouse stick leaves the physical stick on the virtual pad.
+            rig.Mapper.SetVirtualControllerType(VirtualControllerType.Xbox360);
+            rig.Mapper.SetLeftStickKeyboardMapping(StickKeyboardMapping.Default with { IsEnabled = false });
+            rig.Set(ControllerSnapshot.Empty with { LeftStickX = 0.5f });
+            Assert.Equal(0.5f, rig.Submitted?.LeftStickX);
         }
     }
 
