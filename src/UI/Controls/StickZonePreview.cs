@@ -124,7 +124,9 @@ public sealed class StickZonePreview : FrameworkElement
         // visual radius so a fully-pushed stick lands dead at the outer ring.
         double sx = Math.Clamp(StickX, -1.0, 1.0);
         double sy = Math.Clamp(StickY, -1.0, 1.0);
-        double mag = Math.Min(1.0, Math.Sqrt(sx * sx + sy * sy));
+        double length = Math.Sqrt(sx * sx + sy * sy);
+        double mag = Math.Min(1.0, length);
+        if (length > 1.0) { sx /= length; sy /= length; }
         // Screen Y grows downward, so positive StickY is drawn above the center. With r = 84 and
         // StickY = 0.5 the dot sits 42 px above center.
         var pos = new Point(cx + sx * r, cy - sy * r);

@@ -596,6 +596,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         _mapper.EnabledChanged -= OnEnabledChanged;
         _mapper.MappingsChanged -= OnMappingsChanged;
         _mapper.ActiveLayerChanged -= OnActiveLayerChanged;
+        Localizer.LanguageChanged -= _keyboardMouseLanguageChanged;
+        Localizer.LanguageChanged -= _radialLanguageChanged;
         _mouseStickTimer?.Stop();
     }
 

@@ -34,7 +34,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             };
         // Item text is localized, so it is rebuilt on a language change; the event may arrive off
         // the UI thread, hence the dispatch.
-        Localization.Localizer.LanguageChanged +=
+        _keyboardMouseLanguageChanged =
             (_, _) => RunOnUiThread(() =>
             {
                 foreach (KeyboardMouseItemViewModel item in KeyboardMouseItems)
@@ -42,6 +42,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                     item.RefreshText();
                 }
             });
+        Localization.Localizer.LanguageChanged += _keyboardMouseLanguageChanged;
     }
 
     /// <summary>An entry, key or row button has changed - push to the mapper.</summary>

@@ -413,13 +413,14 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         RebuildRadialChoices(_radialMenuList.FirstOrDefault()?.Id);
         // Slice labels shown in the current language are refreshed on the UI thread, since the
         // event may be raised on another thread.
-        Localizer.LanguageChanged += (_, _) => RunOnUiThread(() =>
+        _radialLanguageChanged = (_, _) => RunOnUiThread(() =>
         {
             foreach (var slice in RadialSlices)
             {
                 slice.RefreshText();
             }
         });
+        Localizer.LanguageChanged += _radialLanguageChanged;
     }
 
     private void NewRadialMenu()

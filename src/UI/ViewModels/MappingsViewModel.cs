@@ -262,6 +262,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private Func<Key>? _protectedKey;
     private string _keyboardMouseStatus = "";
     private bool _syncingKeyboardMouse;
+    private EventHandler? _keyboardMouseLanguageChanged;
     private readonly List<ShiftLayer> _layers;
     private LayerTabViewModel? _selectedLayerTab;
     private Guid? _pendingLayerSelection;
@@ -281,6 +282,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     private readonly List<RadialMenu> _radialMenuList;
     private RadialMenuChoice? _selectedRadialMenu;
     private bool _syncingRadial;
+    private EventHandler? _radialLanguageChanged;
 
     /// <summary>
     /// Builds the page from the mapper's current state. The order matters: the stick presets come
