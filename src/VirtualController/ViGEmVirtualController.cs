@@ -277,7 +277,7 @@ public sealed partial class ViGEmVirtualController : IVirtualController
             // Subscribed before Connect. Motor bytes 0–255 become 0–1, e.g. 128 → about 0.502.
             pad.FeedbackReceived += (_, e) => RumbleReceived?.Invoke(this, new VirtualRumbleEventArgs(e.LargeMotor / 255f, e.SmallMotor / 255f));
             pad.Connect();
-            pad.SetAxisValue(Xbox360Axis.LeftThumbX, 1);
+            pad.SetAxisValue(Xbox360Axis.LeftThumbX, 0);
             pad.SubmitReport();
             WriteXbox360(pad, VirtualPadState.Neutral);
 
