@@ -2612,6 +2612,12 @@ namespace ControllerMapper.Mapping
             {
                 _radial = null;
                 RaiseRadialChanged();
+                // A mouse radial pinned the cursor; it is freed with the menu, except on Dispose,
+                // which has already removed the hook.
+                if (!_disposed)
+                {
+                    UpdateDesktopHookLocked();
+                }
             }
             _gyroRemainderX = 0;
             _gyroRemainderY = 0;

@@ -373,12 +373,18 @@ public sealed class ControllerInputMapperTests
     {
         using var rig = new MapperRig();
         rig.Mapper.SetMapping(A, KeyOut(Key.Space));
-        rig.Press(A);
+        // A mouse radial open on B pins the cursor until it closes.
+        var menu = new RadialMenu(Guid.NewGuid(), "Weapons", RadialSelector.Mouse, [new("Up", KeyOut(Key.D1)), new("Down", KeyOut(Key.D2))]);
+        rig.Mapper.SetRadialMenus([menu]);
+        rig.Mapper.SetMapping(B, new MappingOutput(MappingOutputKind.RadialMenu, MenuId: menu.Id));
+        rig.Press(A | B);
+        Assert.True(rig.LockCursor);
         var releases = rig.Releases;
 
         rig.Connected = false;
         rig.WaitTicks(30);
         Assert.Equal(releases + 1, rig.Releases);
+        Assert.False(rig.LockCursor);
         rig.Connected = true;
         rig.WaitFor(() => rig.Log.Length == 3);
 
