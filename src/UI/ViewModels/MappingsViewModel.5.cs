@@ -378,6 +378,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         // synchronously, and that sync must reselect this layer.
         _pendingLayerSelection = updated.Id;
         _mapper.SetShiftLayers(layers);
+        // An unchanged set raises no sync, so the id is dropped here rather than left to reselect
+        // this layer on a later, unrelated sync.
+        _pendingLayerSelection = null;
     }
 
     /// <summary>

@@ -168,6 +168,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         // SyncMacrosFromMapper.
         _pendingMacroSelection = updated.Id;
         _mapper.SetMacros(next);
+        // An unchanged list raises no sync, so the id is dropped here rather than left to reselect
+        // this macro on a later, unrelated sync.
+        _pendingMacroSelection = null;
     }
 
     public MouseStickTarget MouseStickTarget
