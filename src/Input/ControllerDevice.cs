@@ -14,17 +14,17 @@ public sealed record ControllerDevice(
     int Slot,
     bool HasGyro = false,
     /// <summary>
-    /// Информация для детектора PS4 DualShock 4 feature report filter (Phase 1
-    /// DS4+ExtIMU). Для XInput и backend'ов, где SDL не отдаёт VID/PID, остаётся 0.
+    /// Информация для детектора PS4 DualShock 4 feature report filter.
+    /// Для XInput и backend'ов, где SDL не отдаёт VID/PID, остаётся 0.
     /// </summary>
     ushort VendorId = 0,
     /// <summary>
-    /// Информация для детектора PS4 DualShock 4 feature report filter (Phase 1
-    /// DS4+ExtIMU). Для XInput и backend'ов, где SDL не отдаёт VID/PID, остаётся 0.
+    /// Информация для детектора PS4 DualShock 4 feature report filter.
+    /// Для XInput и backend'ов, где SDL не отдаёт VID/PID, остаётся 0.
     /// </summary>
     ushort ProductId = 0,
     /// <summary>
-    /// Путь устройства для детектора PS4 controller'а (Phase 1 DS4+ExtIMU).
+    /// Путь устройства для детектора PS4 controller'а.
     /// По умолчанию null.
     /// </summary>
     string? DevicePath = null)

@@ -10,7 +10,7 @@ public readonly record struct ControllerSnapshot(
     float RightTrigger,
     uint PacketNumber,
     ushort SourceButtonMask,
-    // Phase 3 DS4+ExtIMU: gyro-данные из SDL3 SDL_GetGamepadSensorData.
+    // Gyro-данные из SDL3 SDL_GetGamepadSensorData.
     // Только DualShock 4 и DualSense в SDL3 (Xbox 360 / XInput-устройства
     // лишены gyro, поэтому HasGyro остаётся false и поля равны нулю).
     bool HasGyro = false,
