@@ -5,10 +5,10 @@ public sealed partial class XInputControllerProvider : IControllerReader
     /// <summary>
     /// Probes the four slots and records which hold a pad; hidden slots count as not connected.
     /// Slots that were being released are shown again from this scan on. With
-    /// <paramref name="forceScan"/>, a change of the connected set raises DevicesChanged; Start's
+    /// <paramref name="notify"/>, a change of the connected set raises DevicesChanged; Start's
     /// first scan passes false and stays silent.
     /// </summary>
-    private void ScanConnections(bool forceScan)
+    private void ScanConnections(bool notify)
     {
         if (_disposed)
         {
@@ -57,7 +57,7 @@ public sealed partial class XInputControllerProvider : IControllerReader
                 _connected[slot] = connected;
             }
 
-            if (changed && forceScan && !_disposed)
+            if (changed && notify && !_disposed)
             {
                 changedDevices = GetConnectedControllers();
             }

@@ -23,7 +23,7 @@ public sealed partial class XInputControllerProvider : IControllerProvider, IDis
         _logger = logger;
         _connectionTimer = new System.Threading.Timer(_ =>
         {
-            ScanConnections(forceScan: true);
+            ScanConnections(notify: true);
         }, null, System.Threading.Timeout.InfiniteTimeSpan, System.Threading.Timeout.InfiniteTimeSpan);
     }
 
@@ -40,7 +40,7 @@ public sealed partial class XInputControllerProvider : IControllerProvider, IDis
         }
 
         _started = true;
-        ScanConnections(forceScan: false);
+        ScanConnections(notify: false);
         // The first scan runs synchronously so controllers are known before Start returns; the
         // timer then rescans every 750 ms.
         _connectionTimer.Change(TimeSpan.FromMilliseconds(750), TimeSpan.FromMilliseconds(750));
@@ -78,7 +78,7 @@ public sealed partial class XInputControllerProvider : IControllerProvider, IDis
         {
             // The rescan runs on the thread pool so the caller holding the UI or other locks does
             // not wait on native XInput calls.
-            ThreadPool.QueueUserWorkItem(_ => ScanConnections(forceScan: true));
+            ThreadPool.QueueUserWorkItem(_ => ScanConnections(notify: true));
         }
     }
 
