@@ -11,7 +11,7 @@ using Nefarius.ViGEm.Client.Targets.Xbox360.Exceptions;
 namespace ControllerMapper.VirtualController;
 
 /// <summary>ViGEm virtual controller. A worker thread owns the client and connects, replaces or removes the virtual pad.</summary>
-public sealed partial class ViGEmVirtualController : IVirtualController
+public sealed class ViGEmVirtualController : IVirtualController
 {
     public event EventHandler? StatusChanged;
     public event EventHandler<VirtualRumbleEventArgs>? RumbleReceived;
