@@ -153,8 +153,6 @@ public sealed class ViGEmVirtualController : IVirtualController
         _wake.Set();
     }
 
-    void IVirtualController.Submit(in VirtualPadState state) => Submit(state);
-
     private void WorkerLoop()
     {
         while (!_disposed)
