@@ -507,14 +507,14 @@ namespace ControllerMapper.Mapping
             var ids = new HashSet<Guid>();
             foreach (var menu in menus)
             {
-                if (menu is null || normalized.Count >= 8)
+                if (menu is null || normalized.Count >= RadialMenu.MaxMenus)
                 {
                     continue;
                 }
 
                 var slices = (menu.Slices ?? Array.Empty<RadialSlice>())
                     .Where(slice => slice is not null)
-                    .Take(8)
+                    .Take(RadialMenu.MaxSlices)
                     .Select((slice, index) =>
                     {
                         var output = slice.Output;
@@ -532,7 +532,7 @@ namespace ControllerMapper.Mapping
                         return slice with { Label = label.Length > 24 ? label[..24] : label, Output = output };
                     })
                     .ToArray();
-                if (slices.Length < 2)
+                if (slices.Length < RadialMenu.MinSlices)
                 {
                     continue;
                 }
@@ -2832,7 +2832,7 @@ namespace ControllerMapper.Mapping
             var ids = new HashSet<Guid>();
             foreach (var macro in macros)
             {
-                if (macro is null || normalized.Count >= 32)
+                if (macro is null || normalized.Count >= Macro.MaxMacros)
                 {
                     continue;
                 }
@@ -2842,7 +2842,7 @@ namespace ControllerMapper.Mapping
                 var name = string.IsNullOrWhiteSpace(macro.Name) ? $"Macro {normalized.Count + 1}" : macro.Name.Trim();
                 var steps = (macro.Steps ?? Array.Empty<MacroStep>())
                     .Where(step => Enum.IsDefined(step.Kind) && step.IsValid)
-                    .Take(64)
+                    .Take(Macro.MaxSteps)
                     .ToArray();
                 normalized.Add(new Macro(id, name.Length > 40 ? name[..40] : name, steps));
             }
@@ -2861,7 +2861,7 @@ namespace ControllerMapper.Mapping
             var shiftButtons = ControllerButtons.None;
             foreach (var layer in layers)
             {
-                if (layer is null || normalized.Count >= 10
+                if (layer is null || normalized.Count >= ShiftLayer.MaxLayers
                     || !ControllerInputCatalog.IsMappableButton(layer.ShiftButton)
                     || (shiftButtons & layer.ShiftButton) != 0)
                 {
