@@ -1127,13 +1127,13 @@ namespace ControllerMapper.Mapping
                     // The unfiltered snapshot still goes to the gyro, which reads buttons and gyro
                     // rates only. The stick-driven paths get the copy with the radial's stick
                     // zeroed.
-                    var reactive = WithoutRadialStick(snapshot);
-                    UpdateStickKeyboardLocked(reactive.LeftStickX, reactive.LeftStickY, _leftStickKeyboardMapping, ref _activeLeftStickDirections);
-                    UpdateStickKeyboardLocked(reactive.RightStickX, reactive.RightStickY, _rightStickKeyboardMapping, ref _activeRightStickDirections);
-                    UpdateRightStickMouseLocked(reactive);
+                    var stickSnapshot = WithoutRadialStick(snapshot);
+                    UpdateStickKeyboardLocked(stickSnapshot.LeftStickX, stickSnapshot.LeftStickY, _leftStickKeyboardMapping, ref _activeLeftStickDirections);
+                    UpdateStickKeyboardLocked(stickSnapshot.RightStickX, stickSnapshot.RightStickY, _rightStickKeyboardMapping, ref _activeRightStickDirections);
+                    UpdateRightStickMouseLocked(stickSnapshot);
                     UpdateGyroMouseLocked(snapshot);
                     UpdateMouseStickLocked(Stopwatch.GetTimestamp(), rawX, rawY);
-                    SubmitVirtualPadLocked(reactive, reservedInputs);
+                    SubmitVirtualPadLocked(stickSnapshot, reservedInputs);
                     // Stored last so that every edge check in this tick compares against the
                     // previous poll. A latched pad source not pressed again in this tick was let
                     // go; a key stays latched until its key-up, a gesture until its button is up.
