@@ -419,7 +419,7 @@ namespace ControllerMapper.Mapping
         }
 
         /// <summary>Returns true while a mouse radial owns the cursor deltas.</summary>
-        private bool UpdateRadialLocked(ControllerSnapshot snapshot, int mouseX, int mouseY)
+        private bool UpdateRadialLocked(ControllerSnapshot snapshot, int mouseDeltaX, int mouseDeltaY)
         {
             var open = _radial;
             if (open is null)
@@ -438,8 +438,8 @@ namespace ControllerMapper.Mapping
                 // A slice counts only beyond half that radius (100), so small jitter around the
                 // center selects nothing.
                 case RadialSelector.Mouse:
-                    open.MouseX += mouseX;
-                    open.MouseY -= mouseY; // raw deltas are y-down; the wheel is y-up
+                    open.MouseX += mouseDeltaX;
+                    open.MouseY -= mouseDeltaY; // raw deltas are y-down; the wheel is y-up
                     var length = Math.Sqrt(open.MouseX * open.MouseX + open.MouseY * open.MouseY);
                     if (length > RadialMouseRadius)
                     {
