@@ -789,7 +789,6 @@ namespace ControllerMapper.Mapping
 
         public void SetEnabled(bool enabled)
         {
-            var changed = false;
             lock (_syncRoot)
             {
                 if (_isEnabled == enabled)
@@ -811,12 +810,6 @@ namespace ControllerMapper.Mapping
                 _desktopActive = enabled;
                 UpdateDesktopHookLocked();
                 UpdateVirtualConnectionLocked();
-                changed = true;
-            }
-
-            if (!changed)
-            {
-                return;
             }
 
             _logger.Information($"Controller mapper {(enabled ? "enabled" : "disabled")}.");
