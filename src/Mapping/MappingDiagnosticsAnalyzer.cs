@@ -155,11 +155,7 @@ public static class MappingDiagnosticsAnalyzer
                     null));
             }
         }
-        var reservedInputs = combos.SelectMany(combo => new[] { combo.FirstInput, combo.SecondInput })
-            .Concat(sequences.Select(sequence => sequence.Input))
-            .Concat(gestures.Select(gesture => gesture.Input))
-            .ToHashSet();
-        foreach (var mapping in activeMappings.Where(mapping => reservedInputs.Contains(mapping.Input)))
+        foreach (var mapping in activeMappings.Where(mapping => reserved.Contains(mapping.Input)))
         {
             diagnostics.Add(new MappingDiagnostic(
                 MappingDiagnosticSeverity.Danger,
