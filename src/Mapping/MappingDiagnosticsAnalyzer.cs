@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using ControllerMapper.VirtualController;
 using System.Linq;
+using System.Windows.Input;
 using ControllerMapper.Localization;
 
 namespace ControllerMapper.Mapping;
@@ -192,7 +193,7 @@ public static class MappingDiagnosticsAnalyzer
                 (Name: Localizer.T("Diag.Dir.Right"), Key: leftStick.RightKey)
             };
             foreach (var repeated in directionKeys
-                .Where(direction => direction.Key != global::System.Windows.Input.Key.None)
+                .Where(direction => direction.Key != Key.None)
                 .GroupBy(direction => direction.Key)
                 .Where(group => group.Count() > 1)
                 .ToArray())
