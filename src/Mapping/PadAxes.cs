@@ -29,8 +29,8 @@ public static class PadAxes
     {
         // Falls back to the enum name when the axis is not a built-in choice, so composite or
         // unknown values still display.
-        PadAxisChoice? c = Choices.FirstOrDefault(c => c.Axis == axis);
-        return c is null ? axis.ToString() : Localizer.T(c.Key);
+        PadAxisChoice? choice = Choices.FirstOrDefault(c => c.Axis == axis);
+        return choice is null ? axis.ToString() : Localizer.T(choice.Key);
     }
 
     /// <summary>Every built-in single-value hold target: the four directions of both
