@@ -1,7 +1,7 @@
 namespace ControllerMapper.Mapping;
 
 /// <summary>
-/// Side-level controller-stick to mouse mapping. Target.Off disables the behaviour.
+/// Mouse motion driving a virtual controller stick. Target.Off disables the behaviour.
 /// </summary>
 public record struct MouseStickMapping(
     MouseStickTarget Target, // Off = disabled
