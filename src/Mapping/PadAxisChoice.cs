@@ -3,7 +3,7 @@ namespace ControllerMapper.Mapping;
 using ControllerMapper.Localization;
 
 /// <summary>
-/// One entry in a steering axis picker: which axis, and the localisation key
+/// One entry in a pad axis picker: which axis, and the localisation key
 /// for its display name.
 /// </summary>
 public sealed record PadAxisChoice(PadAxis Axis, string Key)
