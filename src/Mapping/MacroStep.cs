@@ -50,7 +50,7 @@ public readonly record struct MacroStep(
 
     /// <summary>Tecla como a saída de mapeamento a chamaria, para não duplicar o mapa de teclas.</summary>
     private static string KeyText(Key key) => new MappingOutput(
-        MappingOutputKind.Keyboard, key, ControllerButtons.None, System.Windows.Input.ModifierKeys.None).KeyLabel;
+        MappingOutputKind.Keyboard, key, ControllerButtons.None, ModifierKeys.None).KeyLabel;
 
     /// <summary>
     /// Any button not listed falls back to the left-button label, including Left and undefined
