@@ -67,12 +67,12 @@ public sealed partial class MappingsViewModel
         // Buttons used by combos, key sequences or gestures are collected first so the loop below
         // leaves them untouched. Overwriting them would break those bindings, and the status
         // message reports how many were kept.
-        HashSet<ControllerButtons> bumperTriggerInputs = _comboMappings
+        HashSet<ControllerButtons> reservedInputs = _comboMappings
             .SelectMany(combo => new[] { combo.FirstInput, combo.SecondInput })
             .Concat(_keySequenceMappings.Select(sequence => sequence.Input))
             .Concat(_buttonGestureMappings.Select(gesture => gesture.Input))
             .ToHashSet();
-        int neutrallyPreservedBumperTriggers = 0;
+        int keptReservedCount = 0;
 
         // The flag stays raised while mappings change, so the selected-preset setters and refresh
         // calls can tell a history operation from a user edit. Resetting it in finally keeps a
@@ -84,9 +84,9 @@ public sealed partial class MappingsViewModel
             {
                 foreach (ControllerButtons button in ControllerInputCatalog.Buttons)
                 {
-                    if (bumperTriggerInputs.Contains(button))
+                    if (reservedInputs.Contains(button))
                     {
-                        neutrallyPreservedBumperTriggers++;
+                        keptReservedCount++;
                         continue;
                     }
 
@@ -139,7 +139,7 @@ public sealed partial class MappingsViewModel
 
         // Whenever buttons were kept, the kept-reserved message takes the place of the category
         // list.
-        ProfileStarterStatusMessage = neutrallyPreservedBumperTriggers == 0
+        ProfileStarterStatusMessage = keptReservedCount == 0
             ? Localizer.F("Vm.Starter.Applied",
                 starter.DisplayName,
                 string.Join(", ", appliedCategories))
@@ -147,7 +147,7 @@ public sealed partial class MappingsViewModel
             : Localizer.F(
                 "Vm.Starter.AppliedKeptReserved",
                 starter.DisplayName,
-                neutrallyPreservedBumperTriggers)
+                keptReservedCount)
               + favoriteReminder;
     }
 
