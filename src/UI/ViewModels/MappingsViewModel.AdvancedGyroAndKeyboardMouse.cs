@@ -138,7 +138,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                 ? Keyboard(GestureHoldKey)
                 : MappingOutput.Disabled;
 
-            MappingOutput multiClick = GestureDoubleTapEnabled
+            MappingOutput doubleTap = GestureDoubleTapEnabled
                 ? Keyboard(GestureDoubleTapKey)
                 : MappingOutput.Disabled;
 
@@ -147,7 +147,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
                 ButtonGestureInput,
                 tap,
                 hold,
-                multiClick,
+                doubleTap,
                 _gestureHoldThresholdMilliseconds,
                 _gestureDoubleTapWindowMilliseconds);
 

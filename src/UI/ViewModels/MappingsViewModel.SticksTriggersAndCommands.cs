@@ -618,7 +618,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     {
         // The selection is saved first because rebuilding the library may drop it. It is restored
         // only if the starter is still visible after filtering.
-        var selectedStarterName = _selectedProfileStarter;
+        var selectedStarter = _selectedProfileStarter;
 
         // Backing fields are written directly so the status texts are reset to the new language
         // without change notifications; the later refreshes and the base call update the bindings.
@@ -627,8 +627,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         _recommendationStatusMessage = Localizer.T("Vm.Rec.Idle");
         _profileStarterStatusMessage = Localizer.T("Vm.Starter.Idle");
         RefreshProfileStarterLibrary();
-        if (selectedStarterName is not null && VisibleProfileStarterPresets.Contains(selectedStarterName))
-            SelectedProfileStarter = selectedStarterName;
+        if (selectedStarter is not null && VisibleProfileStarterPresets.Contains(selectedStarter))
+            SelectedProfileStarter = selectedStarter;
         LoadSelectedProfileStarterIntoEditor();
         RefreshAdvancedMappings();
         RefreshDiagnostics();
