@@ -127,7 +127,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     public bool HasSelectedLayer => SelectedLayer is not null;
 
     /// <summary>At most ten layers besides the base profile.</summary>
-    public bool CanAddLayer => _layers.Count < 10;
+    public bool CanAddLayer => _layers.Count < ShiftLayer.MaxLayers;
 
     /// <summary>The controller inputs offered as shift buttons.</summary>
     public IReadOnlyList<ControllerInputChoice> ShiftButtonChoices =>
@@ -391,7 +391,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     {
         if (!CanAddLayer)
         {
-            LayerStatusMessage = Localization.Localizer.F("Layer.Limit", 10);
+            LayerStatusMessage = Localization.Localizer.F("Layer.Limit", ShiftLayer.MaxLayers);
             return;
         }
 
@@ -513,7 +513,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     public bool HasSelectedMacro => _selectedMacro is not null;
 
     /// <summary>Whether another macro may be created - capped at 32.</summary>
-    public bool CanAddMacro => _macroList.Count < 32;
+    public bool CanAddMacro => _macroList.Count < Macro.MaxMacros;
 
     public string SelectedMacroName
     {
@@ -590,7 +590,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         get => _newStepMilliseconds;
         // Waits are kept between 1 ms and 10 s; a typed value outside that range is stored
         // clamped.
-        set => SetProperty(ref _newStepMilliseconds, Math.Clamp(value, 1, 10_000));
+        set => SetProperty(ref _newStepMilliseconds, Math.Clamp(value, 1, MacroStep.MaxWaitMilliseconds));
     }
 
     /// <summary>Captures a pressed key for the new step (no key and dead-key processing keep the choice).</summary>

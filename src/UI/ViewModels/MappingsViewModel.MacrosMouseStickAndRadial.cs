@@ -73,7 +73,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     {
         if (!CanAddMacro)
         {
-            MacroStatusMessage = Localizer.F("Macro.Limit", 32);
+            MacroStatusMessage = Localizer.F("Macro.Limit", Macro.MaxMacros);
             return;
         }
         var number = 1;
@@ -115,9 +115,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (macro.Steps.Length >= 64)
+        if (macro.Steps.Length >= Macro.MaxSteps)
         {
-            MacroStatusMessage = Localizer.F("Macro.StepLimit", 64);
+            MacroStatusMessage = Localizer.F("Macro.StepLimit", Macro.MaxSteps);
             return;
         }
 
@@ -331,9 +331,9 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
     }
 
     public bool HasSelectedRadialMenu => CurrentRadialMenu != null;
-    public bool CanAddRadialMenu => _radialMenuList.Count < 8;
-    public bool CanAddRadialSlice => RadialSlices.Count < 8;
-    public bool CanRemoveRadialSlice => RadialSlices.Count > 2;
+    public bool CanAddRadialMenu => _radialMenuList.Count < RadialMenu.MaxMenus;
+    public bool CanAddRadialSlice => RadialSlices.Count < RadialMenu.MaxSlices;
+    public bool CanRemoveRadialSlice => RadialSlices.Count > RadialMenu.MinSlices;
 
     public string SelectedRadialMenuName
     {
