@@ -646,8 +646,7 @@ public sealed partial class MappingsViewModel
     private void ClearProfileStarterFilter()
     {
         _profileStarterSearchText = string.Empty;
-        // "*" is the all-categories filter value used throughout this file.
-        _profileStarterCategoryFilter = "*";
+        _profileStarterCategoryFilter = ProfileStarterLibraryFilter.AllCategories;
         _profileStarterFavoritesOnly = false;
         OnPropertyChanged(nameof(ProfileStarterSearchText));
         OnPropertyChanged(nameof(ProfileStarterCategoryFilter));
@@ -661,7 +660,7 @@ public sealed partial class MappingsViewModel
     private void RevealProfileStarter(ProfileStarterPreset recipe)
     {
         _profileStarterSearchText = string.Empty;
-        _profileStarterCategoryFilter = "*";
+        _profileStarterCategoryFilter = ProfileStarterLibraryFilter.AllCategories;
         _profileStarterFavoritesOnly = false;
         OnPropertyChanged(nameof(ProfileStarterSearchText));
         OnPropertyChanged(nameof(ProfileStarterCategoryFilter));
@@ -683,7 +682,7 @@ public sealed partial class MappingsViewModel
                     _profileStarterCategoryFilter,
                     StringComparer.OrdinalIgnoreCase))
             {
-                _profileStarterCategoryFilter = "*";
+                _profileStarterCategoryFilter = ProfileStarterLibraryFilter.AllCategories;
                 OnPropertyChanged(nameof(ProfileStarterCategoryFilter));
             }
 

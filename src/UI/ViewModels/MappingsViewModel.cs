@@ -564,7 +564,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
             // A blank filter is stored as "*", so clearing the category box works the same as
             // choosing the all-categories value and never stores an empty string.
             var normalized = string.IsNullOrWhiteSpace(value)
-                ? "*"
+                ? ProfileStarterLibraryFilter.AllCategories
                 : value;
             // The library is refreshed only on a real change. The same applies to search,
             // favourites and sort.
