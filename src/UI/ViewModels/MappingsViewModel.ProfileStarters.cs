@@ -628,7 +628,7 @@ public sealed partial class MappingsViewModel
         _profileStarterEditorDescription = selected?.DisplayDescription ?? string.Empty;
         // With nothing selected, the category defaults to "Custom" and no presets are chosen, so
         // saving asks for presets.
-        _profileStarterEditorCategory = selected?.Category ?? "Custom";
+        _profileStarterEditorCategory = selected?.Category ?? ProfileStarterPreset.CustomCategory;
         _profileStarterEditorLeftPreset = selected is null
             ? null
             : LeftStickPresets.FirstOrDefault(preset => preset.Name == selected.LeftStickPresetName);

@@ -54,7 +54,7 @@ public static class ProfileStarterRecipeSerializer
         var description = ValidateText(source.Description, Localization.Localizer.T("RecipeErr.Field.Description"), 300);
         // A blank category falls back to "Custom" rather than failing, unlike name and
         // description.
-        var category = string.IsNullOrWhiteSpace(source.Category) ? "Custom"
+        var category = string.IsNullOrWhiteSpace(source.Category) ? ProfileStarterPreset.CustomCategory
             : ValidateText(source.Category, Localization.Localizer.T("RecipeErr.Field.Category"), 40);
         var left = ValidatePresetName(
             source.LeftStickPresetName,
