@@ -50,9 +50,8 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
 
     private string CreateUniqueProfileStarterName(string requestedName)
     {
-        // An unused name is returned as given, even if it differs from an existing one only in
-        // case? No: the comparison ignores case, so "fps keyboard" counts as taken when "FPS
-        // keyboard" exists.
+        // An unused name is returned as given. The comparison ignores case, so "fps keyboard"
+        // counts as taken when "FPS keyboard" exists.
         if (!ProfileStarterPresets.Any(item => string.Equals(item.Name, requestedName, StringComparison.OrdinalIgnoreCase)))
         {
             return requestedName;
