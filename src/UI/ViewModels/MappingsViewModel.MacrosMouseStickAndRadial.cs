@@ -34,7 +34,7 @@ public sealed partial class MappingsViewModel : ObservableObject, IDisposable
         _macroList.AddRange(_mapper.GetMacros());
 
         // Skip the collection reset when nothing actually changed.
-        if (!Macros.Select(macro => macro).SequenceEqual(_macroList))
+        if (!Macros.SequenceEqual(_macroList))
         {
             Macros.Clear();
             foreach (var macro in _macroList)
