@@ -675,15 +675,15 @@ public partial class MappingsView : System.Windows.Controls.UserControl
     {
         // "Combo with…" — hands the selected input to a new combination's first
         // key: a second controller input, or a keyboard/mouse chord.
-        if (ViewModel is not { } vmC || vmC.SelectedMapping is not { } src)
+        if (ViewModel is not { } viewModel || viewModel.SelectedMapping is not { } mapping)
             return;
         // The new combo is created first, so the writes below fill the new entry.
-        vmC.NewComboCommand.Execute(null);
-        vmC.ComboFirstInput = src.Input;
+        viewModel.NewComboCommand.Execute(null);
+        viewModel.ComboFirstInput = mapping.Input;
         // The second input must differ from the first. It falls back to A, or to B when the first
         // input is itself A.
-        if (vmC.ComboSecondInput == src.Input)
-            vmC.ComboSecondInput = src.Input == ControllerButtons.A
+        if (viewModel.ComboSecondInput == mapping.Input)
+            viewModel.ComboSecondInput = mapping.Input == ControllerButtons.A
                 ? ControllerButtons.B
                 : ControllerButtons.A;
         OpenDrawer("Advanced", CombosCard);
@@ -692,12 +692,12 @@ public partial class MappingsView : System.Windows.Controls.UserControl
     private void OnSequenceLinkClick(object sender, RoutedEventArgs e)
     {
         // "Map next…" — hands the selected input to a new key sequence's first step.
-        if (ViewModel is not { } vmS || vmS.SelectedMapping is not { } src)
+        if (ViewModel is not { } viewModel || viewModel.SelectedMapping is not { } mapping)
             return;
-        vmS.NewKeySequenceCommand.Execute(null);
+        viewModel.NewKeySequenceCommand.Execute(null);
         // The selected input is written after the new sequence exists, so it becomes that
         // sequence's first step.
-        vmS.KeySequenceInput = src.Input;
+        viewModel.KeySequenceInput = mapping.Input;
         OpenDrawer("Advanced", SequencesCard);
     }
 
@@ -705,10 +705,10 @@ public partial class MappingsView : System.Windows.Controls.UserControl
     {
         // "Where it leads…" — hands the selected input to a new gesture's detection
         // input; everything else about the gesture is built in the Advanced drawer.
-        if (ViewModel is not { } vmG || vmG.SelectedMapping is not { } src)
+        if (ViewModel is not { } viewModel || viewModel.SelectedMapping is not { } mapping)
             return;
-        vmG.NewButtonGestureCommand.Execute(null);
-        vmG.ButtonGestureInput = src.Input;
+        viewModel.NewButtonGestureCommand.Execute(null);
+        viewModel.ButtonGestureInput = mapping.Input;
         OpenDrawer("Advanced", GesturesCard);
     }
 
