@@ -151,7 +151,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
         // Only a shoulder button has something to show on the back, so any other
         // face button brings the diagram back to the front rather than asking the
         // user to remember which button faces which way.
-        if (Visualizer.IsBackView && (input & (ControllerButtons.LeftBumper | ControllerButtons.RightBumper)) == 0)
+        if (Visualizer.IsBackView && (input & ControllerVisualizerView.RearInputs) == 0)
             SetBackView(false);
         // If no mapping exists for the input, this leaves SelectedMapping null and nothing is
         // selected.
@@ -218,7 +218,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
         // non-shoulder selection is dropped when the back comes around.
         if (showBack && _selectedTrigger == TriggerSide.None
             && ViewModel?.SelectedMapping is { } mapping
-            && (mapping.Input & (ControllerButtons.LeftBumper | ControllerButtons.RightBumper)) == 0)
+            && (mapping.Input & ControllerVisualizerView.RearInputs) == 0)
         {
             ViewModel.SelectedMapping = null;
         }
@@ -258,7 +258,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
                 if (ViewModel?.SelectedMapping is { } selected)
                 {
                     SetSelectedTrigger(TriggerSide.None);
-                    if (Visualizer.IsBackView && (selected.Input & (ControllerButtons.LeftBumper | ControllerButtons.RightBumper)) == 0)
+                    if (Visualizer.IsBackView && (selected.Input & ControllerVisualizerView.RearInputs) == 0)
                         SetBackView(false);
                 }
 
