@@ -24,7 +24,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
     // controller in view instead of diving into a huge scrolling panel.
     // Adding a page = one row here + one rail button with its Tag + one drawer
     // panel (x:Name = <Tag>Section).
-    private readonly Dictionary<string, (StackPanel Panel, string Title, string SubtitleKey, System.Windows.Controls.Primitives.ToggleButton Button)> _sections;
+    private readonly Dictionary<string, (StackPanel Panel, string TitleKey, string SubtitleKey, System.Windows.Controls.Primitives.ToggleButton Button)> _sections;
 
     private const double CalloutGap = 18d;
     private const double EdgeMargin = 10d;
@@ -48,7 +48,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
         // whole surface. The callout has its own styled edge, so drop the default.
         FocusVisualStyle = null;
 
-        // Each key must match a rail button's Tag. The Title and SubtitleKey values are
+        // Each key must match a rail button's Tag. The TitleKey and SubtitleKey values are
         // localization keys, resolved in OpenDrawer and again on a language change.
         _sections = new()
         {
@@ -95,7 +95,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
         // language change has to repeat those two writes.
         if (_openSection != null && _sections.TryGetValue(_openSection, out var section))
         {
-            DrawerTitle.Text = Localizer.T(section.Title);
+            DrawerTitle.Text = Localizer.T(section.TitleKey);
             DrawerSubtitle.Text = Localizer.T(section.SubtitleKey);
         }
 
@@ -602,7 +602,7 @@ public partial class MappingsView : System.Windows.Controls.UserControl
             candidate.Panel.Visibility = ReferenceEquals(candidate.Panel, info.Panel)
                 ? Visibility.Visible : Visibility.Collapsed;
 
-        DrawerTitle.Text = Localizer.T(info.Title);
+        DrawerTitle.Text = Localizer.T(info.TitleKey);
         DrawerSubtitle.Text = Localizer.T(info.SubtitleKey);
         // Opening a drawer dismisses the keyboard sheet, so only one overlay is open at a time.
         KeyboardSheet.Visibility = Visibility.Collapsed;
