@@ -623,15 +623,14 @@ public partial class MappingsView : System.Windows.Controls.UserControl
                 new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
         }
 
-        var target = scrollTarget;
         // Scrolling waits for layout, because the newly visible panel has no positions until then
         // and TranslatePoint would be wrong.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
         {
-            if (target is not null && DrawerScroll.Content is UIElement content)
+            if (scrollTarget is not null && DrawerScroll.Content is UIElement content)
             {
                 // Place the target a few pixels below the top of the drawer.
-                var top = target.TranslatePoint(new Point(0, 0), content).Y;
+                var top = scrollTarget.TranslatePoint(new Point(0, 0), content).Y;
                 // For example, a target 300 px down the content scrolls to 296. A target at the
                 // very top clamps to 0.
                 DrawerScroll.ScrollToVerticalOffset(Math.Max(0d, top - 4d));
