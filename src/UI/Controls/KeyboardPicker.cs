@@ -133,7 +133,7 @@ public sealed class KeyboardPicker : ContentControl
         foreach (var row in rows)
         {
             var line = new StackPanel { Orientation = Orientation.Horizontal, Height = Unit, Margin = new Thickness(0, 0, 0, Gap) };
-            foreach (var (id, key, units) in row)
+            foreach (var (label, key, units) in row)
             {
                 // A key spanning u units also absorbs the gaps it covers, so it lines up with
                 // single keys: 2 units is 2*36 + 1*4 = 76, 1.5 units is 54 + 1*4 = 58, 6.25 units
@@ -147,7 +147,7 @@ public sealed class KeyboardPicker : ContentControl
                     continue;
                 }
 
-                var button = CreateKeyCap(ResolveLabel(id), width);
+                var button = CreateKeyCap(ResolveLabel(label), width);
                 button.ToolTip = key.ToString();
                 button.Click += (_, _) => KeyPicked?.Invoke(this, key);
                 // One key may appear as several buttons (the digits "1" and "2" are not shared,
