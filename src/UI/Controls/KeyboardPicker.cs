@@ -194,7 +194,7 @@ public sealed class KeyboardPicker : ContentControl
 
     private Button CreateKeyCap(string label, double width)
     {
-        var button = new Button
+        return new Button
         {
             Content = label,
             Width = width,
@@ -204,7 +204,6 @@ public sealed class KeyboardPicker : ContentControl
             FontSize = label.Length > 3 ? 10.5 : 12,
             Style = (Style)FindResource("KeyCapButton"),
         };
-        return button;
     }
 
     /// <summary>
