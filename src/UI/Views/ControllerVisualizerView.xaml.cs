@@ -159,11 +159,9 @@ public partial class ControllerVisualizerView : WpfControl
         // progress.
         IsFlipping = true;
 
-        var shrinkEase = new QuadraticEase { EasingMode = EasingMode.EaseIn };
-
         DoubleAnimation shrink = new DoubleAnimation(1, 0, HalfFlipDuration)
         {
-            EasingFunction = shrinkEase,
+            EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn },
         };
         
         shrink.Completed += (_, _) =>
