@@ -19,7 +19,7 @@ public sealed class LocalizedTextConverter : IMultiValueConverter
         var key = values.Length > 0 ? values[0] : null;
         // The parameter "Category" only applies to string values; other strings fall through to
         // plain text.
-        string? text = key switch
+        return key switch
         {
             string raw when parameter as string == "Category" => RecipeCategoryText.Display(raw),
             MappingOutputKind kind => OutputKindDisplayConverter.Text(kind),
@@ -29,7 +29,6 @@ public sealed class LocalizedTextConverter : IMultiValueConverter
             null => string.Empty,
             _ => key.ToString() ?? string.Empty,
         };
-        return text;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
